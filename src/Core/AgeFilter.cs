@@ -109,3 +109,6 @@ public static class AgeFilter
     public static string[] RcloneArgs(AgeLimit age, DateTime now) =>
         age == AgeLimit.None ? System.Array.Empty<string>() : ["--max-age", $"{(long)Math.Ceiling((now - Since(age, now)).TotalSeconds)}s"];
 }
+
+/// <summary>Давность: без ограничения, затем от самой жёсткой — час, сутки, неделя.</summary>
+public enum AgeLimit { None, Hour, Day, Week }

@@ -1414,8 +1414,3 @@ public static class Archiver
     }
 }
 
-/// <summary>
-/// Mode is read only by Create's switch; any value other than "direct", "direct_tar" or "sfx" takes
-/// the TAR-then-compress path.
-/// </summary>
-public sealed record ArchiveFormat(string Id, string Label, string Type, string Ext, string Mode);

@@ -274,3 +274,6 @@ public static class Listing
     /// <summary>Strips trailing separators: "C:\" becomes "C:".</summary>
     private static string TrimSeparators(string path) => path.TrimEnd('\\', '/');
 }
+
+/// <summary>Источник для меню и кнопок дисков: подпись, корень, подсказка и вид значка.</summary>
+public sealed record Source(string Label, string Root, string Tip, string Kind);

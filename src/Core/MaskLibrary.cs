@@ -110,13 +110,13 @@ public sealed class MaskLibrary
         {
             // key[5..] drops the "mask:" prefix, so the comparison is against the raw mask text.
             var entry = MaskCache.Masks().FirstOrDefault(e => e.Text == key[5..]);
-            if (entry != null) MaskCache.RecordMask(entry.Text, pin: !entry.Pinned);
+            if (entry != null) MaskCache.RecordMask(entry.Text, pinned: !entry.Pinned);
             return;
         }
         if (key.StartsWith("sel:"))
         {
             var entry = MaskCache.Selections().FirstOrDefault(e => SelKey(e) == key);
-            if (entry != null) MaskCache.RecordSelection(entry.Include, entry.Exclude, pin: !entry.Pinned);
+            if (entry != null) MaskCache.RecordSelection(entry.Include, entry.Exclude, pinned: !entry.Pinned);
             return;
         }
         // Any other key toggles in Pins: it is removed if present, otherwise added.

@@ -487,3 +487,6 @@ public static class Ops
 		return count;
 	}
 }
+
+/// <summary>Синхронизация: Update добавляет новое и более свежее, Mirror делает зеркало, Bisync — в обе стороны.</summary>
+public enum SyncMode { Update, Mirror, Bisync }

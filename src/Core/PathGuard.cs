@@ -103,10 +103,10 @@ public static class PathGuard
     /// </summary>
     public static bool Inside(string child, string parent)
     {
-        // Both sides end in a single slash so that D:\ab is not taken as inside D:\a. Equal paths
+        // Both sides end in a single separator so that D:\ab is not taken as inside D:\a. Equal paths
         // count as inside.
-        string c = RealPath(child).TrimEnd('\\') + '\\';
-        string p = RealPath(parent).TrimEnd('\\') + '\\';
+        string c = RealPath(child).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+        string p = RealPath(parent).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
         return c.StartsWith(p, StringComparison.OrdinalIgnoreCase);
     }
 

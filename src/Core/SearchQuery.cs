@@ -63,7 +63,7 @@ public sealed class SearchQuery
         // The separate regex field adds to any /pattern/ pieces from the name box; it does not
         // replace them.
         if (Regex.Trim().Length > 0) tokens.Add("@re:" + Regex.Trim());
-        if (Age != AgeLimit.Off)
+        if (Age != AgeLimit.None)
             tokens.Add(Age switch
                 { AgeLimit.Hour => "@age:hour", AgeLimit.Day => "@age:day", _ => "@age:week" });
         return tokens;
@@ -75,7 +75,7 @@ public sealed class SearchQuery
         if (Name.Trim().Length > 0) parts.Add(Name.Trim());
         if (Groups.Count > 0)
             parts.Add(Groups.Count <= 2 ? string.Join(", ", Groups.Select(groupTitle)) : Lang.F("групп {0}", Groups.Count));
-        if (Age != AgeLimit.Off) parts.Add(Lang.T(Age switch { AgeLimit.Hour => "за час", AgeLimit.Day => "за сутки", _ => "за неделю" }));
+        if (Age != AgeLimit.None) parts.Add(Lang.T(Age switch { AgeLimit.Hour => "за час", AgeLimit.Day => "за сутки", _ => "за неделю" }));
         if (Regex.Trim().Length > 0) parts.Add('/' + Regex.Trim() + '/');
         return Lang.T("ПОИСК") + ": " + (parts.Count > 0 ? string.Join(" · ", parts) : Lang.T("все файлы"));
     }

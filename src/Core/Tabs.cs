@@ -73,3 +73,6 @@ public sealed class PanelState
     /// </summary>
     public Dictionary<string, string> DriveMemory { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }
+
+/// <summary>Порядок строк; число сохраняется в library.json.</summary>
+public enum SortKey { Name, Ext, Size, Date }

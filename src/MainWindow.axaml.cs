@@ -10,30 +10,32 @@ namespace PrivaVo;
 
 public partial class MainWindow : Window, IReveal
 {
-	FilePanel Active = null!;
-	bool MasksReady;
-	bool Started;
-	ColourThemes Themes = null!;
-	Avalonia.Threading.DispatcherTimer? AskAgain;
-	Panel Into = null!;
+	FilePanel _active = null!;
+	bool _masksReady;
+	bool _started;
+	ColourThemes? _themes;
+	Avalonia.Threading.DispatcherTimer? _askAgain;
+	Panel _into = null!;
 	Avalonia.Threading.DispatcherTimer? NoteLook;
 	/// <summary>
 	/// Set while a window close is being held back rather than let through.
 	/// </summary>
 	bool CloseHeld;
-	SearchWindow? Search;
-	DiffWindow? Diff;
-	int CountLeft;
-	System.Func<System.Threading.Tasks.Task<string>>? CountAction;
-	bool CountWaits;
+	SearchWindow? _search;
+	DiffWindow? _diff;
+	int _countLeft;
+	System.Func<System.Threading.Tasks.Task<string>>? _countAction;
+	bool _countWaitsForJobs;
 	// living in the tray
-	Avalonia.Controls.TrayIcon? Tray;
-	NativeMenuItem? TrayShowItem;
-	NativeMenuItem? TrayExitItem;
-	bool InTray;
+	Avalonia.Controls.TrayIcon? _tray;
+	NativeMenuItem? _trayShow;
+	NativeMenuItem? _trayExit;
+	bool _inTray;
 	/// <summary>
 	/// Kept so the window can go back to the state it had before it was sent to the tray.
 	/// </summary>
-	WindowState BeforeTray;
+	WindowState _beforeTray;
 	static System.Action<object>? Relay;
+	bool _holes;
+	Avalonia.Threading.DispatcherTimer? _lookSave;
 }

@@ -351,8 +351,8 @@ public partial class MainWindow : Window, IReveal
         // The current pair is saved as the latest snapshot before anything is replaced, the same
         // step the panels take through RestoreStarting before their own restore.
         _library.SaveLatest(LeftPanel.Snap(), RightPanel.Snap());
-        var both = mode is PanelImport.Both or PanelImport.BothAdd;
-        bool add = mode is PanelImport.BothAdd or PanelImport.AddThis;
+        var both = mode is PanelImport.ReplaceBoth or PanelImport.AddBoth;
+        bool add = mode is PanelImport.AddBoth or PanelImport.AddThis;
         // A file with only one panel cannot fill both sides, so the both modes fall back to
         // loading that panel into the panel that asked, and the message says so.
         if (both && snap.Right is not null)

@@ -105,3 +105,12 @@ public partial class Dialog : Window
         return dlg._result;
     }
 }
+
+/// <summary>Вид кнопки OK и плашки диалога.</summary>
+public enum Tone { Plain, Run, Warn, Danger, Go }
+
+/// <summary>Окно, которое умеет показать себя из трея, прежде чем над ним откроется диалог.</summary>
+public interface IReveal
+{
+    void Reveal();
+}

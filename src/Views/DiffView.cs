@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using PrivaVo.Core;
-using PrivaVo.Theme;
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;

@@ -14,14 +14,6 @@ namespace PrivaVo.Views;
 /// </summary>
 public partial class FilePanel : UserControl
 {
-    public FilePanel()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>Expose the list box.</summary>
-    public ListBox? GetList() => FileList;
-
     /// <summary>Row icon: a folder outline and a check mark.</summary>
     private static Control BuildIconCell()
     {

@@ -343,3 +343,6 @@ public partial class FilePanel : UserControl
     public TabState Tab => _state.Tabs[_state.ActiveTab];
     public string CurrentPath => Tab.Path;
 }
+
+/// <summary>Как встают вкладки из файла: добавить или заменить, в обе панели или в эту.</summary>
+public enum PanelImport { AddBoth, ReplaceBoth, AddThis, ReplaceThis }

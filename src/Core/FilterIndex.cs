@@ -1,0 +1,5 @@
+namespace PrivaVo.Core;
+
+public sealed class FilterIndex
+{
+}

@@ -21,5 +21,8 @@ public class ListingTests
         var (cut, whole) = Listing.ReadFlat(dir.Path, palette, CancellationToken.None, limit: 1);
         Assert.False(whole);
         Assert.Single(cut);
+        // The panel's mask filter over the flat view tests the file name only.
+        var filter = FileFilter.From(["*.log"]);
+        Assert.Equal([Path.Combine("sub", "a.log")], flat.Where(r => filter.Passes(Path.GetFileName(r.Name), r.Modified ?? DateTime.MinValue)).Select(r => r.Name));
     }
 }

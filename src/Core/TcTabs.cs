@@ -182,8 +182,9 @@ public static class TcTabs
             ? path.TrimEnd('\\') : path;
     }
 
+    // A Unix path ("/home/u") has no Total Commander form and is written as it is, so it reads back unchanged.
     private static string ToTc(string path)
-        => path.Length == 0 ? ThisPc : path.StartsWith("::", StringComparison.Ordinal) || path.StartsWith(@"\\\", StringComparison.Ordinal) || path.EndsWith('\\') ? path : path + "\\";
+        => path.Length == 0 ? ThisPc : path.StartsWith("::", StringComparison.Ordinal) || path.StartsWith(@"\\\", StringComparison.Ordinal) || path.EndsWith('\\') || path.StartsWith('/') ? path : path + "\\";
 
     private static IEnumerable<string> Lines(byte[] bytes, Encoding ansi)
     {

@@ -71,8 +71,8 @@ public partial class MainWindow
         if (_section != "") return;
         // Shift+Delete deletes securely. Plain Delete goes to the trash. Delete with any other
         // modifier falls through to no action.
-        if (e.Key == Key.Delete && e.KeyModifiers.HasFlag(KeyModifiers.Shift)) { Delete(secure: true); e.Handled = true; return; }
-        if (e.Key == Key.Delete && e.KeyModifiers == KeyModifiers.None) { Delete(toTrash: true); e.Handled = true; return; }
+        if (e.Key == Key.Delete && e.KeyModifiers.HasFlag(KeyModifiers.Shift)) { Delete(permanent: true); e.Handled = true; return; }
+        if (e.Key == Key.Delete && e.KeyModifiers == KeyModifiers.None) { Delete(); e.Handled = true; return; }
         // Esc first clears the filter or search. Stopping a job has already been handled above.
         if (e.Key == Key.Escape && (_active.Filtered || _active.Searching))
         {
@@ -113,11 +113,11 @@ public partial class MainWindow
             // Alt+F7 already opened search above. The guard stops it from also creating a folder.
             case Key.F7 when !e.KeyModifiers.HasFlag(KeyModifiers.Alt): Mkdir(); e.Handled = true; break;
             case Key.F8: Delete(); e.Handled = true; break;
-            case Key.F11: Sync(SyncMode.Copy); e.Handled = true; break;
+            case Key.F11: Sync(SyncMode.Update); e.Handled = true; break;
             case Key.F12: Sync(SyncMode.Mirror); e.Handled = true; break;
             // The Ctrl+Tab case must stay before the plain Tab case. Shift reverses the tab
             // direction.
-            case Key.Tab when ctrl: _ = _active.NextTab(shift ? -1 : 1); _active.FocusList(); e.Handled = true; break;
+            case Key.Tab when ctrl: _active.NextTab(shift ? -1 : 1); _active.FocusList(); e.Handled = true; break;
             case Key.Tab: { var p = Other(_active); SetActive(p); p.FocusList(); e.Handled = true; break; }
         }
     }
@@ -172,13 +172,14 @@ public partial class MainWindow
         ToolTip.SetTip(check, Lang.T("Спросить GitHub заново, не дожидаясь шести часов."));
         panel.Children.Add(check);
         check.Click += (_, _) => _ = Check(force: true);
-        async Task Check(bool force)
+        Task RetryOne(string id) => Check(force: true, only: id);
+        async Task Check(bool force, string? only = null)
         {
             var found = await Updates.CheckAsync(force);
             foreach (var item in found)
             {
                 // Results for ids that have no row here are ignored.
-                if (!rows.TryGetValue(item.Id, out var row)) continue;
+                if (!rows.TryGetValue(item.Id, out var row) || only != null && item.Id != only) continue;
                 SetDot(row.Dot, item.Newer);
                 row.Note.Text = item.Installed == null ? Lang.T("не установлен")
                     : item.Newer switch

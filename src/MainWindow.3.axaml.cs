@@ -107,7 +107,7 @@ public partial class MainWindow : Window, IReveal
             menu.Items.Add(_trayExit);
             TrayTexts();
             TrayPictures();
-            _tray = new TrayIcon { Icon = Icon, ToolTipText = "PrivaVo", Menu = menu };
+            _tray = new TrayIcon { Icon = base.Icon, ToolTipText = "PrivaVo", Menu = menu };
             _tray.Clicked += (_, _) => ShowFromTray();
             TrayIcon.SetIcons(app, new TrayIcons { _tray });
         }

@@ -257,7 +257,7 @@ public partial class MainWindow : Window, IReveal
 
         if (_diff == null)
         {
-            _diff = new DiffWindow(_settings, Icon);
+            _diff = new DiffWindow(_settings, base.Icon);
             _diff.View.GoTo += ShowFromDiff;
             _diff.View.Mark += entries => { _ = MarkFromDiff(entries); };
             _diff.Closed += (_, _) => _diff = null;
@@ -317,8 +317,8 @@ public partial class MainWindow : Window, IReveal
         var lost = new List<string>();
         // Entries that match on both sides go into both lists, next to the ones that differ on
         // that side.
-        var left = DiffMarks(LeftPanel, _diff.View.Left, entries.Where(e => e.MarkLeft || e.Matches).ToList(), lost);
-        var right = DiffMarks(RightPanel, _diff.View.Right, entries.Where(e => e.MarkRight || e.Matches).ToList(), lost);
+        var left = Expand(LeftPanel, _diff.View.Left, entries.Where(e => e.MarkLeft || e.Matches).ToList(), lost);
+        var right = Expand(RightPanel, _diff.View.Right, entries.Where(e => e.MarkRight || e.Matches).ToList(), lost);
 
         // Empty folders cannot be marked in the flat view. The user chooses to carry over the rest
         // or nothing, and only if all of them fit is there no question.

@@ -15,7 +15,7 @@ public partial class MainWindow : Window, IReveal
         if (!_active.InFolder || !Target.InFolder) { Say("обе панели должны стоять в папке, а не на списке дисков"); return; }
         if (_active.Flat) { Say("COPY, MIRROR и BISYNC работают с папками: выйдите из плоского вида (Ctrl+B) или копируйте отмеченное F5"); return; }
         string src = _active.CurrentPath, dst = Target.CurrentPath;
-        bool mirrors = mode != SyncMode.Copy;
+        bool mirrors = mode != SyncMode.Update;
         string? refuse = PathGuard.Problem(src, dst, _active.Marked().Select(r => (r.Name, r.IsDir)), mirrors);
         if (refuse != null) { Say(refuse); return; }
         var marked = _active.Marked();
@@ -23,13 +23,13 @@ public partial class MainWindow : Window, IReveal
         var masks = SourceMasks;
         // Mirror and bisync compare whole folders. With a name filter, unfiltered files in the
         // target would look extra and be deleted, so masks are allowed only with COPY.
-        if (masks is not null && mode != SyncMode.Copy)
+        if (masks is not null && mode != SyncMode.Update)
         {
             Say((mode == SyncMode.Mirror ? "MIRROR" : "BISYNC") +
                 " работает без фильтра: снимите фильтр (Esc); с масками — F5 или F11 COPY");
             return;
         }
-        if (mode == SyncMode.Copy)
+        if (mode == SyncMode.Update)
         {
             // Example: with 11 marked rows, 8 names are listed, followed by "и ещё 3".
             string what = marked.Count > 0
@@ -242,7 +242,7 @@ public partial class MainWindow : Window, IReveal
         }
         try
         {
-            _search = new SearchWindow(_settings, Icon, scope, _library, LoadPalette(), _lastSearch.Copy())
+            _search = new SearchWindow(_settings, base.Icon, scope, _library, LoadPalette(), _lastSearch.Copy())
             {
                 PanelFolder = () => _active.InFolder ? _active.CurrentPath : "",
             };
@@ -369,6 +369,6 @@ public partial class MainWindow : Window, IReveal
                        "они легли бы друг на друга", string.Join(", ", twins.Take(5))));
             return;
         }
-        await PasteInto(panel, sources, move, dropped: true);
+        await PasteInto(panel, sources, move, confirm: true);
     }
 }

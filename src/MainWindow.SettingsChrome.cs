@@ -83,7 +83,7 @@ public partial class MainWindow
         MoveButton.Click += async (_, _) => await CopyOrMove(true);
         MkdirButton.Click += async (_, _) => await Mkdir();
         DeleteButton.Click += async (_, _) => await Delete();
-        SyncCopyButton.Click += async (_, _) => await Sync(SyncMode.Copy);
+        SyncCopyButton.Click += async (_, _) => await Sync(SyncMode.Update);
         SyncMirrorButton.Click += async (_, _) => await Sync(SyncMode.Mirror);
         SyncBiButton.Click += async (_, _) => await Sync(SyncMode.Bisync);
         PackButton.Click += async (_, _) => await Pack();
@@ -100,7 +100,7 @@ public partial class MainWindow
             RunBar.IsVisible = value is not null;
             if (value is double x) { RunBar.IsIndeterminate = double.IsNaN(x); if (!double.IsNaN(x)) RunBar.Value = x; }
         };
-        _jobs.RunningChanged += OnRunningChanged;
+        _jobs.RunningChanged += SetRunning;
         _jobs.Finished += async (job, ok, tail) =>
         {
             // После установки PeaZip или rclone открытые НАСТРОЙКИ собираются заново,

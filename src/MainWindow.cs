@@ -70,10 +70,8 @@ public partial class MainWindow : Window, IReveal
         // Switching multithreading also refreshes the unbuffered box, which depends on it.
         ThreadsBox.IsCheckedChanged += (_, _) => { Ops.MultiThread = _settings.MultiThread = ThreadsBox.IsChecked == true; _settings.Save(); UpdateDirectBox(); };
 
-        DateTime lastStep = DateTime.MinValue;
-        int held = 0;
-        ThreadsUp.Click += (_, _) => StepFromButton(ThreadsUp, 1);
-        ThreadsDown.Click += (_, _) => StepFromButton(ThreadsDown, -1);
+        ThreadsUp.Click += (_, _) => StepThreads(1);
+        ThreadsDown.Click += (_, _) => StepThreads(-1);
 
         // Мышь над полем 
         ThreadsSpin.PointerWheelChanged += (_, e) => { if (ThreadsSpin.IsEnabled) StepThreads(e.Delta.Y > 0 ? 1 : -1); e.Handled = true; };
@@ -189,6 +187,25 @@ public partial class MainWindow : Window, IReveal
             Win32Properties.AddWndProcHookCallback(this, WndProc);
         bool closeConfirmed = false;
         Closing += OnClosing;
+        // Идёт операция — сначала спросить; окно и сессия сохраняются, дочерние окна закрываются.
+        async void OnClosing(object? sender, WindowClosingEventArgs e)
+        {
+            if (_jobs.Running && !closeConfirmed)
+            {
+                e.Cancel = true;
+                if (await Dialog.Ask(this, "Идёт операция. Остановить её и выйти?", ["Незаконченная операция будет прервана."],
+                        "ВЫЙТИ", Tone.Danger) is null) return;
+                closeConfirmed = true;
+                _jobs.Stop();
+                Close();
+                return;
+            }
+            SaveWindow();
+            TrayGate.Stop();
+            if (_tray is not null) _tray.IsVisible = false;
+            _diff?.Close();
+            _search?.Close();
+        }
         Lang.Follow(StatusText);
         LangRu.Click += (_, _) => SetLanguage("ru");
         LangEn.Click += (_, _) => SetLanguage("en");
@@ -357,11 +374,11 @@ public partial class MainWindow : Window, IReveal
         // loading that panel into the panel that asked, and the message says so.
         if (both && snap.Right is not null)
         {
-            Load(LeftPanel, snap.Left, ref add);
-            Load(RightPanel, snap.Right, ref add);
+            Tie(LeftPanel, snap.Left, add);
+            Tie(RightPanel, snap.Right, add);
         }
         else
-            Load(panel, both ? snap.Left : MaskLibrary.Merged(snap), ref add);
+            Tie(panel, both ? snap.Left : MaskLibrary.Merged(snap), add);
         Say(Lang.F("импортировано: {0}", snap.Name)
             + (both && snap.Right is null ? Lang.T(" · в файле одна панель — она встала в эту панель") : "")
             + (extra > 1 ? Lang.F(" · записей в файле {0}, взята первая", extra) : ""));

@@ -123,7 +123,7 @@ public static class Updates
             // of the redirect itself, not from the page body.
             using var client = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(8) };
             client.DefaultRequestHeaders.UserAgent.ParseAdd("PrivaVo");
-            using var r = await client.GetAsync($"https://github.com/{repo}/releases/latest", cancel);
+            using var r = await client.GetAsync(Settings.Web($"https://github.com/{repo}/releases/latest"), cancel);
             var at = r.Headers.Location?.ToString() ?? "";
             var i = at.LastIndexOf("/tag/", StringComparison.Ordinal);
             // The tag after "/tag/" loses a leading v, so ".../tag/v1.66.0" gives "1.66.0"; a

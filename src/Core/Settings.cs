@@ -105,6 +105,14 @@ public sealed class Settings
     // BLAKE3 verification on every transfer.
     public bool VerifyHash { get; set; }
 
+    // Web base of the update check and web fonts: "" asks the public hosts;
+    // "http://127.0.0.1:8765/" asks "https://host/path" as "{base}host/path"
+    // (the stand-in server in stubs/WebStandIn). Applied by Load.
+    public string WebBase { get; set; } = "";
+    public static string WebRoot { get; set; } = "";
+    public static string Web(string url) =>
+        WebRoot.Length == 0 ? url : WebRoot.TrimEnd('/') + "/" + url["https://".Length..];
+
     public static string FilePath => Path.Combine(Paths.Config, "settings.json");
 
     /// <summary>Where the session lives: the tabs, the filter, the paths.</summary>
@@ -205,6 +213,7 @@ public sealed class Settings
         // Normalize runs after the session merge, so session values are repaired by the same rules
         // as preferences.
         s.Normalize();
+        WebRoot = s.WebBase ?? "";
         return s;
     }
 

@@ -7,5 +7,5 @@ public sealed record UpdateItem(string Id, string Name, string Repo, string? Ins
     /// Null when either version is unknown.
     /// </summary>
     public bool? Newer => Latest is not null && Installed is not null ? Updates.IsNewer(Latest, Installed) : null;
-    public string ReleasesUrl => "https://github.com/" + Repo + "/releases/latest";
+    public string ReleasesUrl => Settings.Web("https://github.com/" + Repo + "/releases/latest");
 }

@@ -32,7 +32,7 @@ public static class WebFonts
     public static async Task<List<WebFont>> Google(CancellationToken cancel)
     {
         string json = await Http.GetStringAsync(
-            "https://fonts.google.com/metadata/fonts", cancel);
+            Settings.Web("https://fonts.google.com/metadata/fonts"), cancel);
         // Ответ Google начинается с защитного префикса ")]}'", его срезаем.
         int start = json.IndexOf('{');
         using JsonDocument document = JsonDocument.Parse(json[start..]);
@@ -54,8 +54,8 @@ public static class WebFonts
     public static async Task<List<WebFont>> Nerd(CancellationToken cancel)
     {
         string json = await Http.GetStringAsync(
-            "https://raw.githubusercontent.com/ryanoasis/nerd-fonts/master/" +
-            "bin/scripts/lib/fonts.json", cancel);
+            Settings.Web("https://raw.githubusercontent.com/ryanoasis/nerd-fonts/master/" +
+            "bin/scripts/lib/fonts.json"), cancel);
         using JsonDocument document = JsonDocument.Parse(json);
         List<WebFont> list = [];
         foreach (JsonElement font in document.RootElement.GetProperty("fonts").EnumerateArray())
@@ -86,8 +86,8 @@ public static class WebFonts
     }
 
     private static string NerdUrl(string folder) =>
-        "https://github.com/ryanoasis/nerd-fonts/releases/latest/download/" +
-        $"{folder}.zip";
+        Settings.Web("https://github.com/ryanoasis/nerd-fonts/releases/latest/download/" +
+        $"{folder}.zip");
 
     /// <summary>
     /// Each character not allowed in file names becomes '_', e.g. "A/B" gives "A_B".
@@ -111,7 +111,7 @@ public static class WebFonts
         foreach (string spec in new[] { ":ital,wght@0,400;0,700;1,400;1,700", ":wght@400;700", "" })
         {
             using HttpResponseMessage response = await Http.GetAsync(
-                $"https://fonts.googleapis.com/css2?family={query}{spec}", cancel);
+                Settings.Web($"https://fonts.googleapis.com/css2?family={query}{spec}"), cancel);
             if (!response.IsSuccessStatusCode) continue;
             css = await response.Content.ReadAsStringAsync(cancel);
             break;

@@ -8,7 +8,7 @@
 // built at run time from the font files in the folders it is given.
 //
 //   dotnet run --project stubs/WebStandIn -- --port 8765 --fonts /usr/share/fonts/truetype/dejavu
-//       --release rclone/rclone=v1.99.0 --release Privedor/disk-tools=v9.0.0
+//       --release rclone/rclone=v1.99.0 --release OWNER/REPO=TAG
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Net;

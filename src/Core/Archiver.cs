@@ -399,7 +399,7 @@ public static class Archiver
                     JobRunner.Log($"UNPACK {index.File} [{(dir.Length == 0 ? "\\" : dir)}] x{items.Count} -> {target}");
                     // Entries are stored relative to the archive root, so the current folder
                     // inside the archive is added back under staging.
-                    string from = dir.Length == 0 ? stage : Path.Combine(stage, dir);
+                    string from = dir.Length == 0 ? stage : Path.Combine(stage, OsPath(dir));
                     foreach (var item in items)
                     {
                         cancel.ThrowIfCancellationRequested();
@@ -461,7 +461,7 @@ public static class Archiver
         {
             var bad = new List<string>();
             Take(seven, index, new[] { file }, into, names, _ => { }, (_, _) => { }, bad, file.Name, cancel);
-            string got = Path.Combine(into, file.Rel);
+            string got = Path.Combine(into, OsPath(file.Rel));
             // Without -r, 7-Zip keeps the entry's relative path under into, so the file is looked
             // up by Rel.
             if (!File.Exists(got)) throw new IOException(Lang.F("не распаковалось: {0}", file.Rel));
@@ -494,7 +494,7 @@ public static class Archiver
 
         // The list file is written without a BOM, because 7-Zip would read a BOM as part of the
         // first name. -scsUTF-8 below sets the list's charset.
-        File.WriteAllLines(list, items.Select(i => i.Rel), new UTF8Encoding(false));
+        File.WriteAllLines(list, items.Select(i => OsPath(i.Rel)), new UTF8Encoding(false));
         var run = new Run { Percent = (Action<double, string>)((pct, f) =>
         {
             // Lines with a file name report per file; plain percentages report overall.
@@ -529,7 +529,7 @@ public static class Archiver
         if (code == 1) bad.Add(Lang.F("с предупреждениями: {0}", name));
 
         // Наружу — только ожидаемое: лишние файлы останавливают распаковку.
-        var shown = new HashSet<string>(items.SelectMany(index.Files).Select(e => e.Rel), StringComparer.OrdinalIgnoreCase);
+        var shown = new HashSet<string>(items.SelectMany(index.Files).Select(e => OsPath(e.Rel)), StringComparer.OrdinalIgnoreCase);
         // Every file on disk must match a file entry under the selection. Up to five strays are
         // named, and nothing reaches the target because Take throws before Land.
         var alien = Directory.EnumerateFiles(into, "*", SearchOption.AllDirectories)
@@ -911,8 +911,11 @@ public static class Archiver
         return args;
     }
 
-    /// <summary>Относительное имя — с «.\» впереди.</summary>
-    static string Literal(string name) => Path.IsPathRooted(name) ? name : ".\\" + name;
+    /// <summary>Относительное имя — с «.\» впереди («./» вне Windows).</summary>
+    static string Literal(string name) => Path.IsPathRooted(name) ? name : "." + Path.DirectorySeparatorChar + name;
+
+    /// <summary>Путь записи с «\» — с разделителем этой системы: так его ждут 7-Zip и диск.</summary>
+    static string OsPath(string rel) => rel.Replace('\\', Path.DirectorySeparatorChar);
 
     /// <summary>Папка-источник: выбранные в ней объекты — папки и файлы.</summary>
     public static Job PackJob(string fromDir, IReadOnlyList<string> names, string outRoot, PackOptions o)

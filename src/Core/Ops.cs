@@ -331,6 +331,8 @@ public static class Ops
 		{
 			var b = new List<string> { "bisync", src, dst, "--max-delete", "50", "--create-empty-src-dirs", "--metadata", "--workdir", Path.Combine(Paths.History, "bisync") };
 			if (firstBisync) b.Add("--resync");
+			// rclone до 1.64 (так в Debian) не знает у bisync --create-empty-src-dirs.
+			if (Updates.Parse(Updates.Installed("rclone") ?? "") < new Version(1, 64)) b.Remove("--create-empty-src-dirs");
 			return [Rc("BISYNC: " + src + " <-> " + dst, b)];
 		}
 		var verb = mode == SyncMode.Update ? "ОБНОВЛЕНИЕ" : "SYNC";

@@ -124,6 +124,9 @@ public sealed class ColourButton : Button
         set { _colour = value; Paint(value); }
     }
 
+    /// <summary>Шесть цифр без «#», как в поле кнопки.</summary>
+    public static string Hex(Color c) => $"{c.R:x2}{c.G:x2}{c.B:x2}";
+
     void Paint(Color c) => _swatch.Background = _now.Background = new SolidColorBrush(c);
 
     /// <summary>Один исток: и спектр, и поля приходят сюда. typed — поле, которое как раз печатают: в него текст не подставляется — палка поедет.</summary>
@@ -148,7 +151,7 @@ public sealed class ColourButton : Button
             // or black keeps the hue the spectrum already had.
             _hue.HsvColor = PureHue(_spectrum.HsvColor);
         }
-        if (typed != _hex) _hex.Text = $"{c.R:x2}{c.G:x2}{c.B:x2}";
+        if (typed != _hex) _hex.Text = Hex(c);
         if (typed != _r) _r.Text = c.R.ToString(CultureInfo.InvariantCulture);
         if (typed != _g) _g.Text = c.G.ToString(CultureInfo.InvariantCulture);
         if (typed != _b) _b.Text = c.B.ToString(CultureInfo.InvariantCulture);

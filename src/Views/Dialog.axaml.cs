@@ -39,8 +39,9 @@ public partial class Dialog : Window
     public static async Task<string?> Ask(Window owner, string head,
         IEnumerable<string> lines, string okText = "ДА",
         Tone tone = Tone.Plain, string? value = null, string? badge = null,
-        bool secret = false)
+        bool secret = false, string? extraLabel = null)
     {
+        badge ??= extraLabel;   // лишняя пометка (МИМО КОРЗИНЫ) — та же плашка
         var dlg = new Dialog { _secret = secret };
         if (secret) dlg.Input.PasswordChar = '•';
         dlg.Head.Text = Lang.T(head);

@@ -105,4 +105,59 @@ public sealed partial class DiffView : UserControl
 
     /// <summary>The chosen rows, to be recorded as marks in the panels.</summary>
     public event Action<IReadOnlyList<DiffEntry>>? Mark;
+
+    /// <summary>Paths on top, filter chips, the grid, then the status and the buttons.</summary>
+    public DiffView()
+    {
+        Left = Right = "";
+        _leftPath = new PathBadge("left");
+        _rightPath = new PathBadge("right");
+        _scopeNote = new TextBlock { Classes = { "caption" }, IsVisible = false, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
+        _chips = new WrapPanel { Orientation = Orientation.Horizontal, ItemSpacing = 6, LineSpacing = 6, Margin = new Thickness(0, 10) };
+        _status = new TextBlock { Classes = { "caption" }, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(2, 10, 0, 8) };
+        _all = [];
+        _view = new DataGridCollectionView(_all) { Filter = OnFilter };
+        _grid = new DataGrid
+        { Classes = { "panel" }, ItemsSource = _view, IsReadOnly = true, CanUserSortColumns = true,
+          CanUserResizeColumns = true, SelectionMode = DataGridSelectionMode.Extended,
+          GridLinesVisibility = DataGridGridLinesVisibility.Horizontal, HeadersVisibility = DataGridHeadersVisibility.Column };
+        _grid[!DataGrid.HorizontalGridLinesBrushProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("GridInk");
+        _grid.Columns.Add(new DataGridTextColumn { Binding = new Avalonia.Data.Binding(nameof(DiffRow.Object)), SortMemberPath = nameof(DiffRow.Object),
+                                                   Width = new DataGridLength(2, DataGridLengthUnitType.Star) });
+        _grid.Columns.Add(SideColumn(true));
+        _grid.Columns.Add(SideColumn(false));
+        _grid.Columns.Add(KindColumn());
+        _grid.DoubleTapped += OnRow;
+        _check = new Button { Classes = { "run" }, MinWidth = 150, MinHeight = 30 };
+        _mark = new Button { MinWidth = 150, MinHeight = 30 };
+        _again = new Button { MinWidth = 150, MinHeight = 30 };
+        _stop = new Button { Classes = { "warn" }, MinWidth = 100, MinHeight = 30, IsVisible = false };
+        _check.Click += OnCheck;
+        _mark.Click += OnMark;
+        _again.Click += OnAgain;
+        _stop.Click += OnStop;
+        _settle = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
+        _settle.Tick += OnSettled;
+
+        var paths = new Grid { ColumnDefinitions = new ColumnDefinitions("*,12,*") };
+        Grid.SetColumn(_rightPath, 2);
+        paths.Children.Add(_leftPath);
+        paths.Children.Add(_rightPath);
+        var table = new Border { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(4), Child = _grid };
+        table[!Border.BorderBrushProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("BorderSoft");
+        var actions = new DockPanel();
+        var left = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { _check, _mark } };
+        var right = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { _stop, _again } };
+        DockPanel.SetDock(left, Dock.Left);
+        actions.Children.Add(left);
+        actions.Children.Add(right);
+        var layout = new Grid { Margin = new Thickness(22, 16), RowDefinitions = new RowDefinitions("Auto,Auto,Auto,*,Auto,Auto") };
+        Control[] parts = [paths, _scopeNote, _chips, table, _status, actions];
+        for (int i = 0; i < parts.Length; i++) { Grid.SetRow(parts[i], i); layout.Children.Add(parts[i]); }
+        var frame = new Border { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Margin = new Thickness(10), Child = layout };
+        frame[!Border.BackgroundProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("PanelBg");
+        frame[!Border.BorderBrushProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("BorderSoft");
+        Content = frame;
+        Relocalize();
+    }
 }

@@ -147,6 +147,17 @@ public partial class FilePanel : UserControl
         }
     }
 
+    /// <summary>Клавиша команды окна — для подсказок панели.</summary>
+    static string Cmd(string name) => name switch { "Copy" => "F5", _ => name };
+
+    /// <summary>Shift+Space: точный вес отмеченного (или строки под курсором) в байтах — внизу панели.</summary>
+    void ShowBytes()
+    {
+        var rows = Selection();
+        long bytes = rows.Sum(r => r.Bytes);
+        PlainStatus(Lang.F("{0} байт · объектов {1}", bytes.ToString("#,0", new NumberFormatInfo { NumberGroupSeparator = " " }), rows.Count));
+    }
+
     void MarkAll()
     {
         // Если отмечено всё — снимаем, иначе — все файлы и папки (.. - нет).

@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using PrivaVo.Core;
 
 namespace PrivaVo.Views;
@@ -25,7 +26,7 @@ public partial class FilePanel : UserControl
         };
 
         var pin = new MenuItem { Header = Lang.T(tab.Pinned ? "Открепить" : "Закрепить"), Icon = MenuIcon(tab.Pinned ? "pin-off" : "pin") };
-        pin.Click += (_, _) => PinTab(tab);
+        pin.Click += (_, _) => TogglePin(tab);
 
         var rename = new MenuItem { Header = Lang.T("Переименовать…"), Icon = MenuIcon("pencil") };
         rename.Click += (_, _) => RenameTab(button, tab);
@@ -113,6 +114,46 @@ public partial class FilePanel : UserControl
 
         menu.ItemsSource = items;
         menu.Open(button);
+
+        // Кружок метки: щелчок ставит метку вкладке; без кисти — «без метки».
+        void AddSwatch(string id, Avalonia.Media.IBrush? brush, string title)
+        {
+            var swatch = new Button
+            {
+                Width = 14, Height = 14, Padding = new Avalonia.Thickness(0), CornerRadius = new Avalonia.CornerRadius(7),
+                Background = brush ?? Avalonia.Media.Brushes.Transparent, BorderThickness = new Avalonia.Thickness(tab.Marker == id ? 2 : 1),
+                BorderBrush = Avalonia.Media.Brushes.Gray, Focusable = false,
+            };
+            ToolTip.SetTip(swatch, title);
+            swatch.Click += (_, _) => { SetMarker(tab, id); menu.Close(); };
+            swatches.Children.Add(swatch);
+        }
+
+        // Дубль или сама вкладка уходит на соседнюю панель (MainWindow ловит TabToOther).
+        void Copy() => TabToOther?.Invoke(this, tab.Clone(), false);
+        void Move() => TabToOther?.Invoke(this, tab, true);
+
+        // Короткая вспышка вкладки, с которой ушла команда.
+        void PulseTab()
+        {
+            button.Opacity = 0.4;
+            Avalonia.Threading.DispatcherTimer.RunOnce(() => button.Opacity = 1, TimeSpan.FromMilliseconds(250));
+        }
+    }
+
+    /// <summary>Путь, пришедший со стороны (из буфера обмена): папка открывается, файл — своей папкой
+    /// с курсором на нём; не путь — сказать об этом под заголовком команды.</summary>
+    void SetStray(string title, string text)
+    {
+        var path = ClipboardPath.Parse(text);
+        if (Directory.Exists(path)) Navigate(path);
+        else if (File.Exists(path)) Navigate(Path.GetDirectoryName(path)!, Path.GetFileName(path));
+        else
+        {
+            PlainStatus(title + ": " + (path == "" ? Lang.T("в буфере обмена нет пути") : Lang.F("такого пути нет: {0}", path)));
+            return;
+        }
+        FocusList();
     }
 
     void RenameTab(Control button, TabState tab)

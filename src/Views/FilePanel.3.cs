@@ -54,8 +54,33 @@ public partial class FilePanel : UserControl
         return line;
     }
 
-    public void Reload(bool force = false, string? select = null)
+    /// <summary>Крестик вкладки: виден на активной; щелчок закрывает, не переключая вкладку.</summary>
+    private Control Close(ToggleButton button, Action close, bool active)
     {
+        var mark = new Button
+        {
+            Content = MenuIcon("x"), Focusable = false, Padding = new Thickness(0), Width = 14, Height = 14,
+            Background = Brushes.Transparent, BorderThickness = new Thickness(0),
+            VerticalAlignment = VerticalAlignment.Center, Opacity = active ? 0.8 : 0, IsHitTestVisible = active,
+        };
+        mark.Classes.Add("tabclose");
+        Tip(mark, "Закрыть вкладку (Ctrl+W).");
+        mark.Click += (_, e) => { close(); e.Handled = true; };
+        return mark;
+    }
+
+    /// <summary>Пустой флажок справа от подписи: уравновешивает крестик слева.</summary>
+    private static Control Flag() => new Border { Width = 6 };
+
+    private void CloseTab(TabState tab) => CloseTab(_state.Tabs.IndexOf(tab));
+
+    public void Reload(bool force = false, string? select = null, bool keepSelection = false, bool keepScroll = false,
+        bool preserveMode = false, string? selectName = null)
+    {
+        // Callers name the same two things differently: keepSelection, keepScroll and preserveMode
+        // all ask for a rebuild (the cursor stays on its name), selectName is select.
+        force |= keepSelection || keepScroll || preserveMode;
+        select ??= selectName;
         // While lists are held, only the crumbs and drive checks follow the tab, and rows stay as
         // they are.
         if (HoldLists)
@@ -335,7 +360,7 @@ public partial class FilePanel : UserControl
                 // The user may have left the flat view or the folder while the scan ran, and then
                 // the result is thrown away.
                 if (!Tab.Flat || Tab.Path != root) return;
-                (_flat, _flatCut) = t.Result;
+                (_flat, _flatCut) = (t.Result.Item1, !t.Result.Item2); // ReadFlat says "complete", _flatCut means "cut short"
                 _flatRoot = root;
                 Reload(force: true);
             }));

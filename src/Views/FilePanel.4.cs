@@ -22,7 +22,7 @@ public partial class FilePanel : UserControl
     //  Path bar / archive navigation                                    //
     // ================================================================= //
 
-    private void AddArchiveCrumb(string text, string dir, bool last)
+    private void Crumb(string text, string dir, bool last)
     {
         var sep = new TextBlock { Text = "›" };
         sep.Classes.Add("sep");
@@ -39,10 +39,10 @@ public partial class FilePanel : UserControl
 
     // True when the current listing holds an entry with this name.
 
-    private bool HasRowNamed(string file) => _rows.Any(r => !r.IsUp &&
+    private bool Visible(string file) => _rows.Any(r => !r.IsUp &&
                                          string.Equals(r.Name, file, StringComparison.OrdinalIgnoreCase));
 
-    private void PostPoke()
+    private void CatchUp()
     {
         // Only the first caller since the last run posts; later pokes before the UI callback fold
         // into that one post, so a burst of notices costs one dispatch.
@@ -60,7 +60,7 @@ public partial class FilePanel : UserControl
 
     // A human-readable size, labelled in bytes when exact sizes are on.
 
-    internal static string FormatBytes(long bytes)
+    internal static string Bytes(long bytes)
     {
         string human = Format.Size(bytes);
         return Format.ExactBytes ? Lang.F("{0} байт", human) : human;

@@ -9,8 +9,8 @@ using Ellipse = Avalonia.Controls.Shapes.Ellipse;
 namespace PrivaVo.Views;
 
 /// <summary>
-/// Rendering shell for a file list panel. All data, state and commands live on
-/// <see cref="PanelViewModel"/>, reached via DataContext.
+/// Cell builders for the six columns of the file list; each cell binds by name to its
+/// <see cref="PrivaVo.Core.FileRow"/>, the row's DataContext.
 /// </summary>
 public partial class FilePanel : UserControl
 {

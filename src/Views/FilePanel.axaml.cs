@@ -566,6 +566,6 @@ public partial class FilePanel
             if (select is not null) _pendingSelect = select;
         }
 
-        Reload(keepScroll: true, select);
+        Reload(keepScroll: true, select: select);
     }
 }

@@ -42,10 +42,20 @@ public static class Lang
         if (string.IsNullOrEmpty(text) || _table.Count == 0) return text ?? "";
         if (_table.TryGetValue(text, out var found)) return found;
         string core = text.Trim();
-        if (core.Length == text.Length || !_table.TryGetValue(core, out found)) return text;
-        int start = text.IndexOf(core, StringComparison.Ordinal);
-        return text[..start] + found + text[(start + core.Length)..];
+        if (core.Length != text.Length && _table.TryGetValue(core, out found))
+        {
+            int start = text.IndexOf(core, StringComparison.Ordinal);
+            return text[..start] + found + text[(start + core.Length)..];
+        }
+        // Текст, собранный из частей: строки, части через « · », «ПОДПИСЬ: значение» —
+        // переводятся части, значение остаётся как есть.
+        foreach (string join in Joins)
+            if (text.Contains(join)) return string.Join(join, text.Split(join).Select(T));
+        int colon = text.IndexOf(": ", StringComparison.Ordinal);
+        return colon > 0 && _table.TryGetValue(text[..(colon + 2)], out var head) ? head + text[(colon + 2)..] : text;
     }
+
+    static readonly string[] Joins = ["\n", " · "];
 
     public static string F(string format, params object?[] args) => string.Format(T(format), args);
 

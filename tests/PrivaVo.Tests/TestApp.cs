@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(PrivaVo.Tests.TestApp))]
+// Tests share the settings, the mask history and the statics of Ops and Lang: one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PrivaVo.Tests;
 

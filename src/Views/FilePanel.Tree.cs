@@ -114,8 +114,13 @@ public partial class FilePanel
             (Border.BorderThicknessProperty, new Thickness(1)), (Border.CornerRadiusProperty, new CornerRadius(6))));
         Styles.Add(Look(x => x.OfType<Border>().Class("frame").Class("active"), (Border.BorderBrushProperty, "Quasar")));
         Styles.Add(Look(x => x.OfType<Border>().Class("frame").Class("glass"), (Border.BackgroundProperty, Brushes.Transparent)));
+        Styles.Add(Look(x => x.OfType<ToggleButton>().Class("pinned"),
+            (ToggleButton.BackgroundProperty, "PinBg"), (ToggleButton.BorderBrushProperty, "PinBorder"), (ToggleButton.BorderThicknessProperty, new Thickness(1))));
+        Styles.Add(Look(x => x.OfType<Border>().Class("vsep"),
+            (WidthProperty, 1.0), (MarginProperty, new Thickness(4, 3)), (Border.BackgroundProperty, "BorderSoft")));
         Styles.Add(Look(x => x.OfType<DataGridRow>().Class("odd"), (DataGridRow.BackgroundProperty, "Zebra")));
-        Styles.Add(Look(x => x.OfType<DataGridColumnHeader>(), (DataGridColumnHeader.FontSizeProperty, "FontHeader")));
+        Styles.Add(Look(x => x.OfType<DataGridColumnHeader>(), (DataGridColumnHeader.FontSizeProperty, "FontHeader"),
+            (DataGridColumnHeader.PaddingProperty, new Thickness(3, 0, 0, 0))));
         Styles.Add(Look(x => x.OfType<DataGridCell>(), (DataGridCell.VerticalContentAlignmentProperty, VerticalAlignment.Center)));
         Styles.Add(Look(x => x.OfType<TextBlock>().Class("sep"),
             (TextBlock.ForegroundProperty, "TextMuted"), (VerticalAlignmentProperty, VerticalAlignment.Center),

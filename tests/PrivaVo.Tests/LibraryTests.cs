@@ -1,8 +1,10 @@
+using Avalonia.Headless.XUnit;
 using PrivaVo.Core;
 using Xunit;
 
 namespace PrivaVo.Tests;
 
+// On the UI thread, as in the program: the mask history tells the open panels, which redraw.
 public class LibraryTests
 {
     static KeptFiles Keep() => new(Path.Combine(Paths.History, "library.json"),
@@ -10,7 +12,7 @@ public class LibraryTests
 
     static Snapshot Pair() => new() { Name = "work", Left = new PanelSnap { Path = @"C:\a" }, Right = new PanelSnap { Path = @"C:\b" } };
 
-    [Fact]
+    [AvaloniaFact]
     public void SavesAndReadsBack()
     {
         using var kept = Keep();
@@ -33,7 +35,7 @@ public class LibraryTests
         Assert.True(MaskCache.Selections().Single().Pinned);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void ExportsAndImports()
     {
         using var kept = Keep();

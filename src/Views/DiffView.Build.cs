@@ -150,6 +150,7 @@ public sealed partial class DiffView
             _all = new ObservableCollection<DiffRow>(result.Entries.Select(e => new DiffRow(e)));
             _view = new DataGridCollectionView(_all) { Filter = o => Fits((DiffRow)o!, _filter) };
             _grid.ItemsSource = _view;
+            _grid.SelectedItem = null;   // a new view makes its first row current, and the grid would select it
             // Set after the view is built, which is safe because the filter reads _filter at
             // refresh time.
             _filter = Filter.All;

@@ -101,8 +101,8 @@ public sealed class SearchWindow : Window
         // Поле «Где» держит фон InputBg и в фокусе, и под указателем.
         foreach (var key in new[] { "TextControlBackgroundFocused", "TextControlBackgroundPointerOver" })
             _where[!BackgroundProperty] = new DynamicResourceExtension("InputBg");
-        _where.Resources["TextControlBackgroundFocused"] = this.FindResource("InputBg") ?? Brushes.Transparent;
-        _where.Resources["TextControlBackgroundPointerOver"] = this.FindResource("InputBg") ?? Brushes.Transparent;
+        _where.Resources["TextControlBackgroundFocused"] = this.FindResource(ActualThemeVariant, "InputBg") ?? Brushes.Transparent;
+        _where.Resources["TextControlBackgroundPointerOver"] = this.FindResource(ActualThemeVariant, "InputBg") ?? Brushes.Transparent;
         // «Папка панели» — в одну линию с «ГДЕ»: пока папку не набрали руками, она следует за активной панелью
         var take = new Button { Content = "ПАПКА ПАНЕЛИ", Classes = { "small" }, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         ToolTip.SetTip(take, "Искать в папке, где сейчас стоит активная панель.");
@@ -528,7 +528,7 @@ public sealed class SearchWindow : Window
         if (broken.Error is not null)
         {
             _keysHint.Text = Lang.T("Выражение не читается: ") + "/" + broken.Expr + "/ — " + broken.Error;
-            _keysHint.Foreground = this.FindResource("BurnInk") as IBrush;
+            _keysHint.Foreground = this.FindResource(ActualThemeVariant, "BurnInk") as IBrush;
             UpdateButtons();
             return;
         }

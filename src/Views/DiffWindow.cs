@@ -17,6 +17,8 @@ public sealed class DiffWindow : Window
         MinWidth = 720;
         MinHeight = 420;
         this[!BackgroundProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("AppBg");
+        this[!ForegroundProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("TextMain");
+        this[!FontFamilyProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("FontUi");
         Content = View;
 
         // Remember the last size/position; centre on first launch.

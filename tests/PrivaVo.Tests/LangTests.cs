@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using PrivaVo.Core;
 using Xunit;
 
@@ -8,11 +9,10 @@ namespace PrivaVo.Tests;
 public sealed class LangCollection;
 
 [Collection("Lang")]
-public sealed class LangTests : IDisposable
+public sealed class LangTests
 {
-    public void Dispose() => Lang.Set("ru");
-
-    [Fact]
+    // On the UI thread, as in the program: an open main window follows the switch.
+    [AvaloniaFact]
     public void TranslatesFromTablesAndFallsBackToSource()
     {
         Lang.Set("en");
@@ -23,6 +23,7 @@ public sealed class LangTests : IDisposable
         Assert.Equal("такого текста нет", Lang.T("такого текста нет"));
         Assert.Equal("3 штуки", Lang.F("{0} штуки", 3));
         Assert.Equal("", Lang.T(null));
+        Assert.Equal(Lang.T("ИСТОЧНИК: ") + "/a · " + Lang.T("ОТМЕНА"), Lang.T("ИСТОЧНИК: /a · ОТМЕНА")); // joined pieces
 
         Lang.Set("de");
         Assert.Equal("ABBRECHEN", Lang.T("ОТМЕНА"));

@@ -17,6 +17,7 @@ public class MainWindowTests
 {
     static MainWindow Open()
     {
+        Startup.Take().Settings.Language = "ru";
         var window = new MainWindow();
         window.Show();
         Dispatcher.UIThread.RunJobs();

@@ -73,6 +73,8 @@ public partial class MainWindow : Window, IReveal
         {
             TrayGate.Stop();
             if (_tray is not null) _tray.IsVisible = false;
+            // Lang is static: a closed window no longer renames its tray menu.
+            Lang.Changed -= TrayTexts;
         };
         UpdateTray();
     }

@@ -32,7 +32,7 @@ public partial class MainWindow
 
     void KeepRowColour(string key, IBrush brush)
     {
-        if (brush is ISolidColorBrush solid) Overrides(ThemeKey)[key] = ColourButton.Hex(solid.Color);
+        if (brush is ISolidColorBrush solid) Overrides(ThemeKey)[key] = "#" + ColourButton.Hex(solid.Color);
         RepaintRows();
         _settings.Save();
     }

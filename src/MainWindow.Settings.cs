@@ -256,7 +256,7 @@ public partial class MainWindow
         {
             if (key == "@plain") SetPlainBrush(new SolidColorBrush(colour));
             else if (key.StartsWith("rule:")) SetRuleBrush(key[5..], new SolidColorBrush(colour));
-            else App.SetColour(ThemeKey, key, colour);
+            else { App.SetColour(ThemeKey, key, colour); map[key] = "#" + ColourButton.Hex(colour); _settings.Save(); }
             Show(colour);
         };
         back.Click += (_, _) =>
@@ -267,8 +267,10 @@ public partial class MainWindow
             // For "rule:" keys this goes through App.SetColour, which is not the path
             // ColourChanged uses for them.
             App.SetColour(ThemeKey, key, App.Default(ThemeKey, key));
+            // The override leaves the saved map; a rule row is repainted from the theme again.
+            if (map.Remove(key)) { _settings.Save(); RepaintRows(); }
             // A key with no default is shown as gray.
-            Show(App.Default(ThemeKey, key) ?? Colors.Gray);
+            Show(App.Default(ThemeKey, key) ?? original ?? Colors.Gray);
         };
         Show(value);
         return row;
@@ -283,12 +285,14 @@ public partial class MainWindow
         var installed = new System.Collections.Generic.HashSet<string>(Avalonia.Media.FontManager.Current.SystemFonts.Select(f => f.Name), StringComparer.OrdinalIgnoreCase) { "Inter", "JetBrains Mono" };
         var all = App.WebFamilies.Keys.OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
         // Two fonts, two jobs: the programme's own chrome, and what shows in the panes.
+        // Выбор сразу применяется и сохраняется: SetFontStep пересчитывает размеры и строки и пишет настройки.
+        void Apply() { App.SetFonts(_settings.UiFont, _settings.PanelFont); SetFontStep(_settings.FontStep); }
         FontBlock("ШРИФТ ПРОГРАММЫ", UiFonts.Where(installed.Contains).Concat(all), _settings.UiFont, _settings.UiSize, 11, 16,
-            family => _settings.UiFont = family, size => App.UiSize = _settings.UiSize = size);
+            family => { _settings.UiFont = family; Apply(); }, size => { App.UiSize = _settings.UiSize = size; Apply(); });
         // The panel font is limited to sizes 10 to 16 and the interface font to 11 to 16; the
         // installed preferred families come first, followed by every web family.
         FontBlock("ШРИФТ ПАНЕЛЕЙ", PanelFonts.Where(installed.Contains).Concat(all), _settings.PanelFont, _settings.PanelSize, 10, 16,
-            family => _settings.PanelFont = family, size => App.PanelSize = _settings.PanelSize = size);
+            family => { _settings.PanelFont = family; Apply(); }, size => { App.PanelSize = _settings.PanelSize = size; Apply(); });
         // The sizes set here are the base for the middle Aa step; the smaller and larger steps are
         // worked out from it.
         Note("Размер — для среднего положения Aa наверху; меньшее и большее считаются от него.");

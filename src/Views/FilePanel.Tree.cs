@@ -112,7 +112,7 @@ public partial class FilePanel
         Styles.Add(Look(x => x.OfType<Border>().Class("frame"),
             (Border.BackgroundProperty, "PanelBg"), (Border.BorderBrushProperty, "BorderSoft"),
             (Border.BorderThicknessProperty, new Thickness(1)), (Border.CornerRadiusProperty, new CornerRadius(6))));
-        Styles.Add(Look(x => x.OfType<Border>().Class("frame").Class("active"), (Border.BorderBrushProperty, "Quasar")));
+        Styles.Add(Look(x => x.OfType<Border>().Class("frame").Class("active"), (Border.BorderBrushProperty, "SeaActive")));
         Styles.Add(Look(x => x.OfType<Border>().Class("frame").Class("glass"), (Border.BackgroundProperty, Brushes.Transparent)));
         Styles.Add(Look(x => x.OfType<ToggleButton>().Class("pinned"),
             (ToggleButton.BackgroundProperty, "PinBg"), (ToggleButton.BorderBrushProperty, "PinBorder"), (ToggleButton.BorderThicknessProperty, new Thickness(1))));

@@ -188,7 +188,7 @@ public partial class MainWindow : Window, IReveal
         var lines = new List<string> { "ГДЕ: " + _active.CurrentPath, "" };
         if (items.Count > 1)
         {
-            lines.AddRange(items.Take(8).Select(r => "· " + r.Name + (r.IsDir ? @"\" : "")));
+            lines.AddRange(items.Take(8).Select(r => "· " + r.Name + (r.IsDir ? Path.DirectorySeparatorChar.ToString() : "")));
             if (items.Count > 8) lines.Add(Lang.F("… и ещё {0}", items.Count - 8));
             lines.Add("");
         }

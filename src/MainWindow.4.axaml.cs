@@ -253,8 +253,9 @@ public partial class MainWindow : Window, IReveal
         Res(this, FontSizeProperty, "FontBase");
 
         // Фон окна
-        ChromeBg = Named(new Border { IsHitTestVisible = false }, "ChromeBg");
+        ChromeBg = Named(new Border { IsHitTestVisible = false, Child = new Border() }, "ChromeBg");
         Res(ChromeBg, Border.BackgroundProperty, "AppBg");
+        Res((Border)ChromeBg.Child!, Border.BackgroundProperty, "Grain"); // зерно поверх фона окна
 
         // Верхняя полоса
         var appTitle = new TextBlock { Text = "PRIVAVO", FontWeight = FontWeight.SemiBold };

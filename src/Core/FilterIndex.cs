@@ -16,13 +16,7 @@ public sealed class FilterIndex
     public static string KeyOf(string path, IEnumerable<string> masks) => path + "|" + string.Join(";", masks);
 
     /// <summary>Папка — сам корень индекса или лежит под ним.</summary>
-    public bool Covers(string path)
-    {
-        var root = Path.TrimEndingDirectorySeparator(_root);
-        var here = Path.TrimEndingDirectorySeparator(path);
-        return string.Equals(here, root, StringComparison.OrdinalIgnoreCase)
-               || here.StartsWith(root.EndsWith(Path.DirectorySeparatorChar) ? root : root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
-    }
+    public bool Covers(string path) => PathGuard.Inside(path, _root);
 
     /// <summary>Есть ли в папке (на любой глубине) подходящие файлы; size — их общий вес.</summary>
     public bool Holds(string dir, out long size) => _dirs.TryGetValue(Path.TrimEndingDirectorySeparator(dir), out size);

@@ -210,7 +210,7 @@ public partial class MainWindow
                 stack.Children.Add(new TextBlock
                 {
                     Classes = { "caption" },
-                    Text = (string.IsNullOrEmpty(status) ? "" : "· ") + name + (string.IsNullOrEmpty(status) ? "" : " (" + status + ")")
+                    Text = (string.IsNullOrEmpty(status) ? "" : "· ") + name + (string.IsNullOrEmpty(status) ? "" : " (" + Lang.T(status) + ")")
                 });
             Grid.SetColumn(stack, col);
             Grid.SetRowSpan(stack, 3);

@@ -26,7 +26,7 @@ public partial class MainWindow : Window, IReveal
         if (masks is not null && mode != SyncMode.Update)
         {
             Say((mode == SyncMode.Mirror ? "MIRROR" : "BISYNC") +
-                " работает без фильтра: снимите фильтр (Esc); с масками — F5 или F11 COPY");
+                Lang.T(" работает без фильтра: снимите фильтр (Esc); с масками — F5 или F11 COPY"));
             return;
         }
         if (mode == SyncMode.Update)
@@ -35,7 +35,7 @@ public partial class MainWindow : Window, IReveal
             string what = marked.Count > 0
                 ? $"ТОЛЬКО ОТМЕЧЕННОЕ ({marked.Count}): " +
                   string.Join(", ", marked.Take(8).Select(r => r.Name)) + (marked.Count > 8 ? $" и ещё {marked.Count - 8}" : "")
-                : "ВСЁ содержимое папки";
+                : Lang.T("ВСЁ содержимое папки");
             var lines = new List<string> { "ИСТОЧНИК: " + src, "ПРИЁМНИК: " + dst, "ДОЛИВАЕМ: " + what };
             if (masks is not null) lines.Add(FilterLine());
             lines.Add("");
@@ -57,7 +57,7 @@ public partial class MainWindow : Window, IReveal
             string what = marked.Count > 0
                 ? $"ТОЛЬКО ОТМЕЧЕННОЕ ({marked.Count}): " +
                   string.Join(", ", marked.Take(8).Select(r => r.Name)) + (marked.Count > 8 ? $" и ещё {marked.Count - 8}" : "")
-                : "ВСЁ содержимое папки";
+                : Lang.T("ВСЁ содержимое папки");
             string warn = marked.Count > 0
                 ? "Внутри этих веток из приёмника удалится всё, чего нет в источнике. Остальное в приёмнике не тронется."
                 : "Всё, чего нет в источнике, из приёмника будет удалено.";
@@ -197,7 +197,7 @@ public partial class MainWindow : Window, IReveal
                             "Корзины здесь нет — восстановить будет нечем.");
         // _jobs.Running is checked again after the await because another job may have started
         // while the dialog was open. Queuing then would run two operations at once.
-        if (await Dialog.Ask(this, (permanent ? "Удалить насовсем " : "Удалить ") + what + "?",
+        if (await Dialog.Ask(this, Lang.F(permanent ? "Удалить насовсем {0}?" : "Удалить {0}?", what),
                 lines, permanent ? "УДАЛИТЬ НАСОВСЕМ" : "УДАЛИТЬ", Tone.Danger,
                 extraLabel: permanent ? "МИМО КОРЗИНЫ" : null) is null || _jobs.Running) return;
         _jobs.Enqueue(new[] { bin ? Deleter.ToBin(_active.CurrentPath, items, Hwnd, windowsUi) : Deleter.Erase(_active.CurrentPath, items) });

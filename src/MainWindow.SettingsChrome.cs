@@ -127,7 +127,7 @@ public partial class MainWindow
                 {
                     // Only the last 12 output lines are shown. If the dialog itself throws, the
                     // failure falls back to the status line.
-                    await Dialog.Ask(this, job.Title + ": не удалось",
+                    await Dialog.Ask(this, Lang.F("{0}: не удалось", job.Title),
                         tail.TakeLast(12).Prepend("Последние строки вывода:").Append("")
                             .Append("Полный вывод — в logs\\ рядом с программой."),
                         "ПОНЯТНО", Tone.Warn);

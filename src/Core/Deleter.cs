@@ -37,7 +37,7 @@ public static class Deleter
                 foreach (var p in r.PastBin)   JobRunner.Log("[удаление] корзина не приняла, удалено насовсем: " + p);
                 // Items with no room in the bin are left in place; only the first is named in the
                 // message, all are logged.
-                var issues = r.Failed.Select(l => "не удалилось: " + l).ToList();
+                var issues = r.Failed.Select(l => "не удалилось: " + Lang.T(l)).ToList();
                 foreach (var p in r.NoRoom)
                     JobRunner.Log("[удаление] не влезает в корзину, не тронуто: " + p);
                 if (r.NoRoom.Count > 0)

@@ -101,7 +101,7 @@ public static class Listing
     {
         try
         {
-            if (!drive.IsReady) return drive.Name + " — не готов";
+            if (!drive.IsReady) return drive.Name + Lang.T(" — не готов");
             string label = string.IsNullOrWhiteSpace(drive.VolumeLabel) ? "" : drive.VolumeLabel + " · ";
             return $"{drive.Name} — {label}свободно {Format.Size(drive.AvailableFreeSpace)} из {Format.Size(drive.TotalSize)}";
         }

@@ -431,7 +431,7 @@ public partial class FilePanel
             var root = source.Root;
             var item = new MenuItem
             {
-                Header = "_" + source.Tip.Replace("_", "__"),
+                Header = "_" + Lang.T(source.Tip).Replace("_", "__"),
                 Icon = MenuIcon(source.Kind == "drive" ? "hard-drive" : source.Kind),
             };
             item.Click += (_, _) =>

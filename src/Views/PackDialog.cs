@@ -52,7 +52,7 @@ public sealed class PackDialog : ChoiceWindow
         }
         Row("ФОРМАТЫ", Chips(_formats.Values.ToArray()), _formatHint);
         foreach (var level in Archiver.Levels)
-            _levels[level] = Switch(level, level == "0" ? "Без сжатия; у ZSTD и LZ4 — самый быстрый." : level == "9" ? "Сильнее всего и дольше всего." : "Уровень сжатия " + level + ".");
+            _levels[level] = Switch(level, level == "0" ? "Без сжатия; у ZSTD и LZ4 — самый быстрый." : level == "9" ? "Сильнее всего и дольше всего." : Lang.F("Уровень сжатия {0}.", level));
         Row("УРОВЕНЬ", Chips(_levels.Values.ToArray()), Hint("TAR не сжимает: уровень ему не нужен."));
         Row("ШИФРОВАНИЕ", Chips(
             _encryption["none"] = Switch("НЕТ", "Без пароля."),

@@ -61,7 +61,7 @@ public class LibraryTests
         Assert.Throws<InvalidDataException>(() => MaskLibrary.ReadSnapshot(dir.File("other.json", "{}")));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void GroupsFileExpandsInMasks()
     {
         using var dir = new TempDir();

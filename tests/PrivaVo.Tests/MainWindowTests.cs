@@ -17,7 +17,6 @@ public class MainWindowTests
 {
     static MainWindow Open()
     {
-        Startup.Take().Settings.Language = "ru";
         var window = new MainWindow();
         window.Show();
         Dispatcher.UIThread.RunJobs();

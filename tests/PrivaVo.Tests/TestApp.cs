@@ -10,6 +10,10 @@ namespace PrivaVo.Tests;
 /// <summary>The program's own App under the headless platform.</summary>
 public static class TestApp
 {
-    public static AppBuilder BuildAvaloniaApp() => Program.BuildAvaloniaApp()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        // Windows open in Russian whatever the machine's locale: the asserts read the source texts.
+        Core.Startup.Take().Settings.Language = "ru";
+        return Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+    }
 }

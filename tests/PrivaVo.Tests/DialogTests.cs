@@ -15,6 +15,8 @@ using PrivaVo.Core;
 using PrivaVo.Views;
 using Xunit;
 
+using static PrivaVo.Tests.Ui;
+
 namespace PrivaVo.Tests;
 
 /// <summary>The dialogs and windows, opened the way a user opens them from the main window.</summary>
@@ -25,45 +27,15 @@ public class DialogTests
 
     static MainWindow Open(string left, string right, string? select = null)
     {
-        var window = new MainWindow();
-        window.Show();
-        Lang.Set("ru");
-        Panel(window, true).Navigate(left);
-        Panel(window, false).Navigate(right);
-        Until(() => Panel(window, true).CurrentPath == left && Panel(window, false).CurrentPath == right
-                    && Panel(window, true).Names.Any());
+        var window = Ui.Open(left, right);
         if (select is not null) Panel(window, true).SetMarks([select]);
         return window;
-    }
-
-    static FilePanel Panel(MainWindow window, bool left) => window.FindControl<FilePanel>(left ? "LeftPanel" : "RightPanel")!;
-
-    static T Until<T>(Func<T?> get)
-    {
-        for (int i = 0; i < 600 && get() is null or false; i++) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(25); }
-        var value = get();
-        Assert.False(value is null or false, "не дождались");
-        return value!;
     }
 
     static T Find<T>(StyledElement root, Func<T, bool> which) where T : class =>
         root.GetLogicalDescendants().OfType<T>().First(which);
 
     static bool Says(ContentControl c, string text) => (c.Content as string ?? "").StartsWith(text);
-
-    static void Click(Button button)
-    {
-        // A toggle flips before Click, as OnClick does.
-        if (button is ToggleButton toggle) toggle.IsChecked = toggle.IsChecked != true;
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    static void Press(Window window, Key key, RawInputModifiers mods)
-    {
-        window.KeyPress(key, mods, PhysicalKey.None, null);
-        Dispatcher.UIThread.RunJobs();
-    }
 
     [AvaloniaFact]
     public void AltF9UnpacksThroughTheDialogIntoTheOtherPanel()

@@ -11,6 +11,8 @@ using PrivaVo.Core;
 using PrivaVo.Views;
 using Xunit;
 
+using static PrivaVo.Tests.Ui;
+
 namespace PrivaVo.Tests;
 
 /// <summary>F2, F7, Shift+F4, F8, F5 and F6 pressed in the main window; its dialogs answered as a user answers them.</summary>
@@ -20,30 +22,9 @@ public class MainWindowOpsTests
 
     static MainWindow Open(string left, string right, params string[] marks)
     {
-        var window = new MainWindow();
-        window.Show();
-        Panel(window, true).Navigate(left);
-        Panel(window, false).Navigate(right);
-        Until(() => Panel(window, true).CurrentPath == left && Panel(window, false).CurrentPath == right
-                    && Panel(window, true).Names.Any());
+        var window = Ui.Open(left, right);
         Panel(window, true).SetMarks(marks);
         return window;
-    }
-
-    static FilePanel Panel(MainWindow window, bool left) => window.FindControl<FilePanel>(left ? "LeftPanel" : "RightPanel")!;
-
-    static T Until<T>(Func<T?> get)
-    {
-        for (int i = 0; i < 600 && get() is null or false; i++) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(25); }
-        var value = get();
-        Assert.False(value is null or false, "не дождались");
-        return value!;
-    }
-
-    static void Press(Window window, Key key, RawInputModifiers mods = RawInputModifiers.None)
-    {
-        window.KeyPress(key, mods, PhysicalKey.None, null);
-        Dispatcher.UIThread.RunJobs();
     }
 
     /// <summary>The dialog the key opened: its field gets the text, if any, and OK is pressed.</summary>

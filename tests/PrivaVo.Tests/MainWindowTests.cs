@@ -10,31 +10,13 @@ using PrivaVo.Core;
 using PrivaVo.Views;
 using Xunit;
 
+using static PrivaVo.Tests.Ui;
+
 namespace PrivaVo.Tests;
 
 [Collection("Lang")]
 public class MainWindowTests
 {
-    static MainWindow Open()
-    {
-        var window = new MainWindow();
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        return window;
-    }
-
-    static void Click(Control control)
-    {
-        control.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    static void Pick(MenuItem item)
-    {
-        item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
     static List<string> Texts(Control root) =>
         root.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList();
 
@@ -44,10 +26,10 @@ public class MainWindowTests
         var window = Open();
         Assert.NotNull(window.FindControl<FilePanel>("LeftPanel"));
         Assert.NotNull(window.FindControl<FilePanel>("RightPanel"));
-        Pick(window.FindControl<MenuItem>("LangEn")!);
+        Click(window.FindControl<MenuItem>("LangEn")!);
         Assert.Contains("to the other panel", Texts(window));
         Assert.DoesNotContain("в соседнюю панель", Texts(window));
-        Pick(window.FindControl<MenuItem>("LangRu")!);
+        Click(window.FindControl<MenuItem>("LangRu")!);
         Assert.Contains("в соседнюю панель", Texts(window));
         Assert.Equal("ru", Settings.Load().Language);
         window.Close();

@@ -10,6 +10,8 @@ using PrivaVo.Core;
 using PrivaVo.Views;
 using Xunit;
 
+using static PrivaVo.Tests.Ui;
+
 namespace PrivaVo.Tests;
 
 /// <summary>SETTINGS fonts, COLORS and the top bar's Aa and row buttons: a choice applies at once and is in settings.json.</summary>
@@ -20,21 +22,11 @@ public class SettingsViewTests
 
     static object Resource(string key) => Application.Current!.Resources[key]!;
 
-    static MainWindow Open(string section = "")
+    static MainWindow Open(string section)
     {
-        var window = new MainWindow();
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        if (section != "") Click(window.FindControl<ToggleButton>(section)!);
+        var window = Ui.Open();
+        Click(window.FindControl<ToggleButton>(section)!);
         return window;
-    }
-
-    static void Click(Button button)
-    {
-        // A toggle flips before Click, as OnClick does.
-        if (button is ToggleButton toggle) toggle.IsChecked = toggle.IsChecked != true;
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
     }
 
     /// <summary>The first or last button in the section with this text; the page is rebuilt after each choice.</summary>
@@ -100,7 +92,7 @@ public class SettingsViewTests
     public void FontStepAndRowDensityApplyAndAreKept()
     {
         using var kept = Kept();
-        var window = Open();
+        var window = Ui.Open();
         ToggleButton Top(string name) => window.FindControl<ToggleButton>(name)!;
         Click(Top("FontNormal"));
         Click(Top("RowsNormal"));

@@ -69,10 +69,10 @@ public partial class MainWindow
         }
         // открыт сектор — клавиши панелей не работают
         if (_section != "") return;
-        // Shift+Delete deletes securely. Plain Delete goes to the trash. Delete with any other
-        // modifier falls through to no action.
+        // Shift+Delete deletes securely. Plain Delete is F8 with the Windows progress window.
+        // Delete with any other modifier falls through to no action.
         if (e.Key == Key.Delete && e.KeyModifiers.HasFlag(KeyModifiers.Shift)) { Delete(permanent: true); e.Handled = true; return; }
-        if (e.Key == Key.Delete && e.KeyModifiers == KeyModifiers.None) { Delete(); e.Handled = true; return; }
+        if (e.Key == Key.Delete && e.KeyModifiers == KeyModifiers.None) { Delete(windowsUi: true); e.Handled = true; return; }
         // Esc first clears the filter or search. Stopping a job has already been handled above.
         if (e.Key == Key.Escape && (_active.Filtered || _active.Searching))
         {

@@ -137,8 +137,8 @@ public partial class MainWindow : Window, IReveal
         try
         {
             // The comparison ignores case, so it also matches a case-only rename on a
-            // case-sensitive file system. Taking the two-step path there still ends at the same
-            // name.
+            // case-sensitive file system. Where the other-case name is an entry of its own there,
+            // the second hop fails and the item goes back to its old name.
             if (string.Equals(from, to, StringComparison.OrdinalIgnoreCase))
             {   // на регистронезависимой ФС «Отчёт» → «отчёт» встаёт в тот же путь: через временное имя
                 // Example: renaming "Отчёт" to "отчёт" first moves it to "отчёт.rename-1a2b3c" and
@@ -146,7 +146,8 @@ public partial class MainWindow : Window, IReveal
                 // matching an existing entry in practice.
                 string hop = to + ".rename-" + Guid.NewGuid().ToString("N")[..6];
                 Move(item.IsDir, from, hop);
-                Move(item.IsDir, hop, to);
+                try { Move(item.IsDir, hop, to); }
+                catch { Move(item.IsDir, hop, from); throw; }
             }
             else Move(item.IsDir, from, to);
             _active.ReloadNow(back);

@@ -177,7 +177,7 @@ public partial class FilePanel : UserControl
         // using the tab's sort key.
         e.Handled = true;
         // Columns with no key in ColumnKeys are not sortable and leave the sort unchanged.
-        if (ColumnKeys[e.Column.DisplayIndex] is not { } sort) return;
+        if (ColumnKeys[List.Columns.IndexOf(e.Column)] is not { } sort) return;
         // Clicking the current sort column flips direction; a new column always starts ascending.
         if (Tab.Sort == sort) Tab.Desc = !Tab.Desc;
         else { Tab.Sort = sort; Tab.Desc = false; }
@@ -364,7 +364,12 @@ public partial class FilePanel : UserControl
                         + "\nShift + правая кнопка — переименовать.")
                 + "\nПорядок меняется перетаскиванием"
                 + (tab.Pinned ? "." : "; брошенная среди закреплённых закрепляется там."));
-            button.DoubleTapped += (_, e) => { CloseTab(index); e.Handled = true; };
+            // The first click redraws the tab's face, so the second lands on a new element and no
+            // DoubleTapped comes: the press count is read instead.
+            button.AddHandler(PointerPressedEvent, (_, e) =>
+            {
+                if (e.ClickCount == 2 && e.GetCurrentPoint(button).Properties.IsLeftButtonPressed) { CloseTab(index); e.Handled = true; }
+            }, RoutingStrategies.Tunnel);
             button.Click += (_, _) =>
             {
                 // A release that ends a drag also raises Click, which must not switch tabs.

@@ -117,7 +117,7 @@ public partial class FilePanel : UserControl
         List.Columns[0].Header = allButton;
         List.CellPointerPressed += (_, e) =>
         {
-            if (e.Column.DisplayIndex != 0) return;
+            if (e.Column != List.Columns[0]) return;
             if (e.Row.DataContext is FileRow { IsUp: false, IsDrive: false } row) Flip(row);
         };
 

@@ -47,7 +47,7 @@ public partial class FilePanel : UserControl
             IsChecked = tab.ShowDrive,
             IsEnabled = DriveLetter(tab).Length > 0,
         };
-        drive.Click += (_, _) => { tab.ShowDrive = drive.IsChecked; Changed?.Invoke(); };
+        drive.Click += (_, _) => { tab.ShowDrive = drive.IsChecked; BuildTabs(); Changed?.Invoke(); };
         items.Add(drive);
 
         // the marker offers itself on every kind of tab; on an archive it reads as one more way to tell lenses apart
@@ -102,8 +102,7 @@ public partial class FilePanel : UserControl
             Icon = MenuIcon("x"),
             IsEnabled = !tab.Pinned && _state.Tabs.Count > 1,
         };
-        // Closes whichever tab is active, not necessarily the one whose menu was opened.
-        close.Click += (_, _) => CloseTab(_state.ActiveTab);
+        close.Click += (_, _) => CloseTab(tab);
         items.Add(close);
 
         foreach (var mi in items.OfType<MenuItem>())

@@ -178,8 +178,8 @@ public partial class FilePanel : UserControl
         foreach (var row in rows)
         {
             row.Checked = Tab.Marked.Contains(row.Name);
-            if (row.IsDir && _dirSizes.TryGetValue(row.FullPath, out long size))
-                row.DirSize = size;
+            if (row.IsDir && row.DirSize is null && _dirSizes.ContainsKey(row.FullPath))
+                CountDir(row);
         }
 
         string? keep = select ?? (List.SelectedItem as FileRow)?.Name;

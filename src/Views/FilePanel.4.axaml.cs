@@ -193,7 +193,7 @@ namespace PrivaVo.Views
                 // Separators go only between buttons, so N crumbs get N-1 separators.
                 if (i > 0) Crumbs.Children.Add(new TextBlock { Text = "›", Classes = { "sep" } });
                 var (name, path) = crumbs[i];
-                var button = new Button { Content = path == "" ? Lang.T(name) : name, Classes = { "crumb" } };
+                var button = new Button { Content = new TextBlock { Text = path == "" ? Lang.T(name) : name }, Classes = { "crumb" } };
                 // The current folder's button is marked "last" so it can be styled apart.
                 if (i == crumbs.Count - 1) button.Classes.Add("last");
                 button.Click += (_, _) =>

@@ -27,7 +27,7 @@ public partial class FilePanel : UserControl
         var sep = new TextBlock { Text = "›" };
         sep.Classes.Add("sep");
         Crumbs.Children.Add(sep);
-        var b = new Button() { Content = text };
+        var b = new Button() { Content = new TextBlock { Text = text } };
         b.Classes.Add("crumb");
         // Each crumb's click navigates to its own dir captured here, then returns focus to the
         // list.

@@ -282,7 +282,7 @@ public partial class FilePanel
         _dragSource = this;
         try
         {
-            await DragDrop.DoDragDropAsync(press, data, DragDropEffects.Copy);
+            await DragDrop.DoDragDropAsync(press, data, DragDropEffects.Copy | DragDropEffects.Move);
         }
         catch (Exception ex)
         {
@@ -478,12 +478,12 @@ public partial class FilePanel
     /// <summary>Вес папки — из кэша или посчитанный в фоне.</summary>
     private void CountDir(FileRow row)
     {
-        // Cached sizes are reused with no rescan, so a changed folder keeps its old size until the
-        // cache entry is replaced.
+        // A known size shows at once and the folder is counted again, so a changed folder gets its
+        // new size; an archive folder's size comes from the archive's index.
         if (_dirSizes.TryGetValue(row.FullPath, out var known))
         {
             row.DirSize = known;
-            return;
+            if (Tab.Archive != null) return;
         }
 
         var path = row.FullPath;

@@ -91,6 +91,9 @@ public class FilePanelTests
     static DataGridColumnHeader Header(FilePanel panel, string title) =>
         panel.GetVisualDescendants().OfType<DataGridColumnHeader>().First(h => (h.Content as string)?.StartsWith(Lang.T(title)) == true);
 
+    static long? DirSize(FilePanel panel, string name) =>
+        Named<DataGrid>(panel, "List").ItemsSource!.Cast<FileRow>().First(r => r.Name == name).DirSize;
+
     static string[] Files(FilePanel panel) => panel.Names.Where(n => n.Contains('.')).ToArray();
 
     static string[] MarkedNames(FilePanel panel) => panel.Marked().Select(r => r.Name).Order().ToArray();
@@ -203,7 +206,40 @@ public class FilePanelTests
         Assert.Equal(Lang.F("{0} байт · объектов {1}", "3 005", 2), Status(panel));
 
         Key(window, Avalonia.Input.Key.Enter, RawInputModifiers.Alt | RawInputModifiers.Shift);
-        Until(() => panel.Names.Any() && Named<DataGrid>(panel, "List").ItemsSource!.Cast<FileRow>().First(r => r.Name == "beta").DirSize == 2);
+        Until(() => panel.Names.Any() && DirSize(panel, "beta") == 2);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void CountedFolderSizesFollowNewFilesAndAFilterKeepsItsOwn()
+    {
+        using var dir = Tree();
+        var (window, panel) = Show(dir.Path);
+        Key(window, Avalonia.Input.Key.Enter, RawInputModifiers.Alt | RawInputModifiers.Shift);
+        Until(() => DirSize(panel, "alpha") == 6);
+        dir.File("alpha/more.log", "1234");
+        panel.ReloadNow();
+        Until(() => DirSize(panel, "alpha") == 10);
+
+        panel.SetFilter("txt", ["*.txt"]);
+        Until(() => panel.Names.SequenceEqual(["alpha", "readme.txt"]));
+        Assert.Equal(6, DirSize(panel, "alpha"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ReorderedColumnsSortAndMarkAsTheirOwn()
+    {
+        using var dir = Tree();
+        var (window, panel) = Show(dir.Path);
+        var list = Named<DataGrid>(panel, "List");
+        list.Columns[5].DisplayIndex = 1;      // size before the name
+        list.Columns[1].DisplayIndex = 0;      // the name before the marks
+        Dispatcher.UIThread.RunJobs();
+        Mouse(window, Header(panel, "РАЗМЕР"));
+        Assert.Equal(["readme.txt", "z.bin", "big.dat"], Files(panel));
+        Mouse(window, Cell(panel, "z.bin", 0));
+        Assert.Equal(["z.bin"], MarkedNames(panel));
         window.Close();
     }
 

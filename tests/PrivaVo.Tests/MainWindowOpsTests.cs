@@ -62,6 +62,24 @@ public class MainWindowOpsTests
     }
 
     [AvaloniaFact]
+    public void F2OntoAnOtherCaseNameThatExistsLeavesBothFiles()
+    {
+        using var kept = Kept();
+        using var dir = new TempDir();
+        using var other = new TempDir();
+        dir.File("a.txt", "small");
+        dir.File("A.txt", "capital");
+        var window = Open(dir.Path, other.Path, "a.txt");
+        Press(window, Key.F2);
+        string old = Until(() => window.OwnedWindows.OfType<Dialog>().FirstOrDefault())!.FindControl<TextBox>("Input")!.Text!;
+        Answer(window, old == "a.txt" ? "A.txt" : "a.txt");
+        Answer(window);                                                              // "Не переименовалось"
+        Assert.Equal(["A.txt", "a.txt"], Directory.GetFiles(dir.Path).Select(Path.GetFileName).Order(StringComparer.Ordinal));
+        Assert.Equal("small", File.ReadAllText(Path.Combine(dir.Path, "a.txt")));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void ShiftF4CreatesTheFileAndOpensItInTheEditor()
     {
         using var kept = Kept();

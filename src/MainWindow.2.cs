@@ -176,6 +176,7 @@ public partial class MainWindow
         async Task Check(bool force, string? only = null)
         {
             var found = await Updates.CheckAsync(force);
+            ShowUpdateDots(found);
             foreach (var item in found)
             {
                 // Results for ids that have no row here are ignored.

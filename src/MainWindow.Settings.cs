@@ -39,6 +39,7 @@ public partial class MainWindow
             // their own tables, so they are just dropped from the map when it is cleared below.
             foreach (var key in Overrides(ThemeKey).Keys.ToList())
                 if (!key.StartsWith("@") && !key.StartsWith("rule:")) App.SetColour(ThemeKey, key, null);
+            App.SetZebra(_settings.Zebra, ThemeKey);
             // Clearing after the loop drops every override of this theme, including "@plain" and
             // the rule colours, so the saved settings match the reset.
             Overrides(ThemeKey).Clear();
@@ -256,20 +257,16 @@ public partial class MainWindow
         {
             if (key == "@plain") SetPlainBrush(new SolidColorBrush(colour));
             else if (key.StartsWith("rule:")) SetRuleBrush(key[5..], new SolidColorBrush(colour));
-            else { App.SetColour(ThemeKey, key, colour); map[key] = "#" + ColourButton.Hex(colour); _settings.Save(); }
+            else { App.SetColour(ThemeKey, key, colour); App.SetZebra(_settings.Zebra, ThemeKey); map[key] = "#" + ColourButton.Hex(colour); _settings.Save(); }
             Show(colour);
         };
         back.Click += (_, _) =>
         {
-            // "@plain" resets to the app's "Plain" resource and falls back to black; the picker
-            // keeps its colour, so only the hex text is refreshed.
-            if (key == "@plain") { SetPlainBrush((App.Current!.Resources["Plain"] as IBrush) ?? new SolidColorBrush(Colors.Black)); Show(picker.Colour); return; }
-            // For "rule:" keys this goes through App.SetColour, which is not the path
-            // ColourChanged uses for them.
             App.SetColour(ThemeKey, key, App.Default(ThemeKey, key));
-            // The override leaves the saved map; a rule row is repainted from the theme again.
+            App.SetZebra(_settings.Zebra, ThemeKey);
+            // The override leaves the saved map; "@plain" and rule rows are repainted from the theme again.
             if (map.Remove(key)) { _settings.Save(); RepaintRows(); }
-            // A key with no default is shown as gray.
+            // "@plain" and rule rows have no theme key: they show the colour the theme's palette gives.
             Show(App.Default(ThemeKey, key) ?? original ?? Colors.Gray);
         };
         Show(value);

@@ -67,8 +67,9 @@ public class SettingsViewTests
         var window = Open("SectionColors");
         string theme = Startup.Take().Settings.Theme;
         var pickers = window.FindControl<StackPanel>("SectionBody")!.GetLogicalDescendants().OfType<ColourButton>().ToList();
-        // The first row is the window background, the fifteenth the first file-type rule.
-        foreach (var picker in new[] { pickers[0], pickers[14] })
+        // The first row is the window background, the sixth the file text, the fifteenth the first file-type rule.
+        var rows = new[] { pickers[0], pickers[5], pickers[14] };
+        foreach (var picker in rows)
         {
             var hex = ((StackPanel)((Flyout)picker.Flyout!).Content!).GetLogicalDescendants().OfType<TextBox>().First(t => t.Width == 96);
             hex.Text = "123456";
@@ -76,14 +77,16 @@ public class SettingsViewTests
         }
         var saved = Settings.Load().Colors[theme];
         Assert.Equal("#123456", saved["AppBg"]);
+        Assert.Equal("#123456", saved["@plain"]);
         Assert.Equal("#123456", saved.Single(c => c.Key.StartsWith("rule:")).Value);
         Assert.True(Application.Current!.TryGetResource("AppBg", window.ActualThemeVariant, out var brush));
         Assert.Equal(Color.Parse("#123456"), ((ISolidColorBrush)brush!).Color);
 
-        // ↺ on both rows: the theme's own colours again, and nothing left in settings.json.
-        foreach (var picker in new[] { pickers[0], pickers[14] })
+        // ↺ on each row: the theme's own colours again, shown, and nothing left in settings.json.
+        foreach (var picker in rows)
             Click(((Grid)picker.Parent!).Children.OfType<Button>().Last());
         Assert.Empty(Settings.Load().Colors[theme]);
+        Assert.All(rows, picker => Assert.NotEqual(Color.Parse("#123456"), picker.Colour));
         Assert.NotEqual(Color.Parse("#123456"), ((ISolidColorBrush)brush!).Color);
         window.Close();
     }

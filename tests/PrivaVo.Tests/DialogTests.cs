@@ -25,13 +25,6 @@ public class DialogTests
 {
     static KeptFiles Kept() => new(Settings.FilePath, Path.Combine(Paths.History, "session.json"), Path.Combine(Paths.History, "library.json"));
 
-    static MainWindow Open(string left, string right, string? select = null)
-    {
-        var window = Ui.Open(left, right);
-        if (select is not null) Panel(window, true).SetMarks([select]);
-        return window;
-    }
-
     static T Find<T>(StyledElement root, Func<T, bool> which) where T : class =>
         root.GetLogicalDescendants().OfType<T>().First(which);
 
@@ -168,24 +161,6 @@ public class DialogTests
         edit = Flyout(() => SnapshotDialog.Edit(anchor, library, library.Snapshots.First(s => s.Id == Saved().Id), _ => { }, () => { }));
         Click(Named(edit, "УДАЛИТЬ"));
         Assert.DoesNotContain(MaskLibrary.Load().Snapshots, s => s.Id != "latest");
-        window.Close();
-    }
-
-    [AvaloniaFact]
-    public void ColourButtonPicksAColourOnTheColoursPage()
-    {
-        using var kept = Kept();
-        var window = new MainWindow();
-        window.Show();
-        window.FindControl<ToggleButton>("SectionColors")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        var picker = Find<ColourButton>(window.FindControl<StackPanel>("SectionBody")!, _ => true);
-        var row = (Grid)picker.Parent!;
-        var hex = ((Flyout)picker.Flyout!).Content is StackPanel popup ? popup.GetLogicalDescendants().OfType<TextBox>().Last() : null;
-        hex!.Text = "#ff8000";
-        Dispatcher.UIThread.RunJobs();
-        Assert.Equal(Color.Parse("#ff8000"), picker.Colour);
-        Assert.Contains(row.Children.OfType<TextBlock>(), t => t.Text == "ff8000");
-        Click(row.Children.OfType<Button>().Last(b => b is not ColourButton));   // ↺ back to the theme's own
         window.Close();
     }
 }

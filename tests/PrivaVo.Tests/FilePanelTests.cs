@@ -11,6 +11,8 @@ using PrivaVo.Core;
 using PrivaVo.Views;
 using Xunit;
 
+using static PrivaVo.Tests.Ui;
+
 namespace PrivaVo.Tests;
 
 public class FilePanelTests
@@ -51,19 +53,6 @@ public class FilePanelTests
         return (window, panel);
     }
 
-    static void Key(Window window, Key key, RawInputModifiers with = RawInputModifiers.None)
-    {
-        window.KeyPress(key, with, PhysicalKey.None, null);
-        window.KeyRelease(key, with, PhysicalKey.None, null);
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    static void Click(Control control)
-    {
-        control.RaiseEvent(new RoutedEventArgs(control is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
     static Point At(Window window, Control control) =>
         control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
 
@@ -73,12 +62,6 @@ public class FilePanelTests
         window.MouseDown(at, button);
         window.MouseUp(at, button);
         Dispatcher.UIThread.RunJobs();
-    }
-
-    static void Until(Func<bool> done)
-    {
-        for (int i = 0; i < 300 && !done(); i++) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(20); }
-        Assert.True(done());
     }
 
     static T Named<T>(FilePanel panel, string name) where T : Control => panel.FindControl<T>(name)!;
@@ -108,10 +91,10 @@ public class FilePanelTests
         using var dir = Tree();
         var (window, panel) = Show(dir.Path);
         string alpha = Path.Combine(dir.Path, "alpha");
-        Key(window, Avalonia.Input.Key.Down);
-        Key(window, Avalonia.Input.Key.Enter);
+        Press(window, Key.Down);
+        Press(window, Key.Enter);
         Assert.Equal(alpha, panel.CurrentPath);
-        Key(window, Avalonia.Input.Key.Back);
+        Press(window, Key.Back);
         Assert.Equal(dir.Path, panel.CurrentPath);
         Assert.Equal("alpha", panel.CursorRow?.Name);
         Click(Named<Button>(panel, "BackButton"));
@@ -120,7 +103,7 @@ public class FilePanelTests
         Assert.Equal(dir.Path, panel.CurrentPath);
 
         var up = Path.GetDirectoryName(dir.Path)!;
-        Click(Named<StackPanel>(panel, "Crumbs").Children.OfType<Button>().Last(b => b.Content as string == Path.GetFileName(up)));
+        Click(Named<StackPanel>(panel, "Crumbs").Children.OfType<Button>().Last(b => (b.Content as TextBlock)?.Text == Path.GetFileName(up)));
         Assert.Equal(up, panel.CurrentPath);
 
         Shown.Clear();
@@ -160,11 +143,11 @@ public class FilePanelTests
         Click(Named<ToggleButton>(panel, "DetailView"));
         Assert.All(list.Columns, c => Assert.True(c.IsVisible));
 
-        Key(window, Avalonia.Input.Key.B, RawInputModifiers.Control);
+        Press(window, Key.B, RawInputModifiers.Control);
         Until(() => panel.Names.Contains(Path.Combine("alpha", "deep", "d.txt")));
         Assert.DoesNotContain("alpha", panel.Names);
         Assert.StartsWith(Lang.T("плоский вид") + " ·", Status(panel));
-        Key(window, Avalonia.Input.Key.B, RawInputModifiers.Control);
+        Press(window, Key.B, RawInputModifiers.Control);
 
         bool shown = Listing.ShowHidden;
         Listing.ShowHidden = false;
@@ -182,8 +165,8 @@ public class FilePanelTests
     {
         using var dir = Tree();
         var (window, panel) = Show(dir.Path);
-        Key(window, Avalonia.Input.Key.Down);
-        Key(window, Avalonia.Input.Key.Space);
+        Press(window, Key.Down);
+        Press(window, Key.Space);
         Until(() => panel.Marked().FirstOrDefault()?.DirSize == 6);
         Mouse(window, Cell(panel, "readme.txt", 0));
         Assert.Equal(["alpha", "readme.txt"], MarkedNames(panel));
@@ -202,10 +185,10 @@ public class FilePanelTests
         Click(Named<Button>(panel, "MaskApply"));
         Assert.Equal(["big.dat", "readme.txt"], MarkedNames(panel));
 
-        Key(window, Avalonia.Input.Key.Space, RawInputModifiers.Shift);
+        Press(window, Key.Space, RawInputModifiers.Shift);
         Assert.Equal(Lang.F("{0} байт · объектов {1}", "3 005", 2), Status(panel));
 
-        Key(window, Avalonia.Input.Key.Enter, RawInputModifiers.Alt | RawInputModifiers.Shift);
+        Press(window, Key.Enter, RawInputModifiers.Alt | RawInputModifiers.Shift);
         Until(() => panel.Names.Any() && DirSize(panel, "beta") == 2);
         window.Close();
     }
@@ -215,7 +198,7 @@ public class FilePanelTests
     {
         using var dir = Tree();
         var (window, panel) = Show(dir.Path);
-        Key(window, Avalonia.Input.Key.Enter, RawInputModifiers.Alt | RawInputModifiers.Shift);
+        Press(window, Key.Enter, RawInputModifiers.Alt | RawInputModifiers.Shift);
         Until(() => DirSize(panel, "alpha") == 6);
         dir.File("alpha/more.log", "1234");
         panel.ReloadNow();
@@ -252,7 +235,7 @@ public class FilePanelTests
         window.KeyTextInput("re");
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(["readme.txt"], panel.Names);
-        Key(window, Avalonia.Input.Key.Escape);
+        Press(window, Key.Escape);
         Assert.Equal(5, panel.Names.Count());
 
         panel.DraftMasks = () => ["*.txt"];
@@ -291,15 +274,15 @@ public class FilePanelTests
     [AvaloniaFact]
     public void TabsAreMadePinnedRenamedColouredDuplicatedMovedAndClosed()
     {
+        using var kept = new KeptFiles(Settings.FilePath, Path.Combine(Paths.History, "session.json"));
         using var dir = Tree();
-        var (window, panel) = Show(dir.Path);
-        var (other, neighbour) = Show(Path.Combine(dir.Path, "beta"));
-        panel.TabToOther += (from, tab, move) => { neighbour.AdoptTab(tab); if (move) from.ReleaseTab(tab); };
+        var window = Open(dir.Path, Path.Combine(dir.Path, "beta"));
+        var (panel, neighbour) = (Panel(window, true), Panel(window, false));
         FilePanel.TabMenu = true;
         try
         {
             panel.FocusList();
-            Key(window, Avalonia.Input.Key.T, RawInputModifiers.Control);
+            Press(window, Key.T, RawInputModifiers.Control);
             Assert.Equal(2, panel.Snap().Tabs.Count);
             ToggleButton TabButton(int index) => Named<WrapPanel>(panel, "Tabs").Children.OfType<ToggleButton>().First(b => b.Tag is int i && i == index);
             MenuItem Item(string header)
@@ -333,12 +316,11 @@ public class FilePanelTests
             Assert.Equal(3, neighbour.Snap().Tabs.Count);
 
             panel.FocusList();
-            Key(window, Avalonia.Input.Key.T, RawInputModifiers.Control);
-            Key(window, Avalonia.Input.Key.W, RawInputModifiers.Control);
+            Press(window, Key.T, RawInputModifiers.Control);
+            Press(window, Key.W, RawInputModifiers.Control);
             Assert.Single(panel.Snap().Tabs);
         }
         finally { FilePanel.TabMenu = false; }
-        other.Close();
         window.Close();
     }
 }

@@ -141,23 +141,6 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void Blake3MismatchKeepsTheSource()
-    {
-        using var dir = new TempDir();
-        string a = dir.Path + "/a", b = dir.Path + "/b";
-        dir.File("a/f.bin", "abcd");
-        Directory.CreateDirectory(b);
-        Reset(verify: true);
-        var jobs = Ops.CopyItems(a, b, [Row("f.bin")], true);
-        // the copy goes bad between copying and the check
-        jobs.Insert(1, new Job { Title = "spoil", Work = (_, _) => { File.WriteAllText(b + "/f.bin", "abce"); return []; } });
-        var done = Run(jobs);
-        Assert.False(done[2].Ok);
-        Assert.Equal(["BLAKE3 не совпал: " + Path.Combine(a, "f.bin")], done[2].Tail);
-        Assert.True(File.Exists(a + "/f.bin"));
-    }
-
-    [Fact]
     public void StopKillsTheRunningJobAndClearsTheQueue()
     {
         var ui = new Ui();

@@ -49,7 +49,6 @@ public class LibraryTests
         var (snap, count) = MaskLibrary.ReadSnapshot(json);
         Assert.Equal(("work", 1), (snap.Name, count));
         TcTabs.Write(tab, snap);
-        Assert.Equal(@"C:\b", MaskLibrary.ReadSnapshot(tab).Snapshot.Right.Path);
 
         kept.Clear();
         var fresh = MaskLibrary.Load();

@@ -20,13 +20,6 @@ public class MainWindowOpsTests
 {
     static KeptFiles Kept() => new(Settings.FilePath, Path.Combine(Paths.History, "session.json"));
 
-    static MainWindow Open(string left, string right, params string[] marks)
-    {
-        var window = Ui.Open(left, right);
-        Panel(window, true).SetMarks(marks);
-        return window;
-    }
-
     /// <summary>The dialog the key opened: its field gets the text, if any, and OK is pressed.</summary>
     static void Answer(MainWindow window, string? text = null)
     {

@@ -8,6 +8,8 @@ using PrivaVo.Core;
 using PrivaVo.Views;
 using Xunit;
 
+using static PrivaVo.Tests.Ui;
+
 namespace PrivaVo.Tests;
 
 [Collection("Lang")]
@@ -15,12 +17,6 @@ public class MasksViewTests
 {
     static ToggleButton Chip(Control root, string text) => root.GetLogicalDescendants().OfType<ToggleButton>()
         .First(b => (b.Content as TextBlock)?.Text == text);
-
-    static void Click(Interactive control, RoutedEvent click)
-    {
-        control.RaiseEvent(new RoutedEventArgs(click));
-        Dispatcher.UIThread.RunJobs();
-    }
 
     [AvaloniaFact]
     public void GroupsFillTheFieldAndGoToHistoryAndPins()
@@ -40,7 +36,7 @@ public class MasksViewTests
         view.IsVisible = true;
 
         // A group click puts its masks into the field the panels take as «НАБОР ИЗ MASKS».
-        Click(Chip(view, group.Title), Button.ClickEvent);
+        Click(Chip(view, group.Title));
         Assert.Equal(MaskText.ToText(group.Masks), Settings.Load().MaskText);
         Assert.Equal(["@group:" + group.Id], settings.Include);
 
@@ -51,12 +47,12 @@ public class MasksViewTests
         Assert.Equal("", Settings.Load().MaskText);
         view.IsVisible = true;
         Dispatcher.UIThread.RunJobs();
-        Click(Chip(view, MaskCache.SelectionLabel(["@group:" + group.Id], [], _ => group.Title)), Button.ClickEvent);
+        Click(Chip(view, MaskCache.SelectionLabel(["@group:" + group.Id], [], _ => group.Title)));
         Assert.Equal(MaskText.ToText(group.Masks), settings.MaskText);
 
         // Pinned from the chip's menu, the group shows first, under ЗАКРЕПЛЁННОЕ.
         var pin = ((IEnumerable<MenuItem>)Chip(view, group.Title).ContextMenu!.ItemsSource!).First(m => (string)m.Header! == "Закрепить");
-        Click(pin, MenuItem.ClickEvent);
+        Click(pin);
         Assert.Contains("group:" + group.Id, library.Pins);
         var texts = view.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
         Assert.True(texts.IndexOf("★ " + group.Title) < texts.IndexOf(Lang.T("ГРУППЫ")));

@@ -12,8 +12,8 @@ namespace PrivaVo.Tests;
 /// <summary>Steps the window tests share: open the main window, wait, click, press a key.</summary>
 static class Ui
 {
-    /// <summary>The main window, shown; with two folders, both panels stand in them.</summary>
-    public static MainWindow Open(string? left = null, string? right = null)
+    /// <summary>The main window, shown; with two folders, both panels stand in them, the left one with these marks.</summary>
+    public static MainWindow Open(string? left = null, string? right = null, params string[] marks)
     {
         var window = new MainWindow();
         window.Show();
@@ -23,6 +23,7 @@ static class Ui
         Panel(window, false).Navigate(right);
         Until(() => Panel(window, true).CurrentPath == left && Panel(window, false).CurrentPath == right
                     && Panel(window, true).Names.Any());
+        if (marks.Length > 0) Panel(window, true).SetMarks(marks);
         return window;
     }
 

@@ -389,9 +389,10 @@ public sealed class MaskLibrary
             items.Add(new LibraryItem { IsHeader = true, Title = Lang.T("СОХРАНЁННЫЕ ПАНЕЛИ") });
             items.AddRange(Snapshots.Select(s => byKey["snap:" + s.Id]));
         }
-        if (mySets.Count > 0)
+        if (Sets.Count + mySets.Count > 0)
         {
             items.Add(new LibraryItem { IsHeader = true, Title = Lang.T("СВОИ НАБОРЫ") });
+            items.AddRange(Sets.Select(s => byKey["set:" + s.Id]));
             items.AddRange(mySets);
         }
         // The time section is always shown, even when everything else is empty.

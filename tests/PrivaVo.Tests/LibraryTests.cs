@@ -53,6 +53,7 @@ public class LibraryTests
         kept.Clear();
         var fresh = MaskLibrary.Load();
         Assert.Equal(new ImportResult(1, 1, 1, 0), fresh.Import(json));
+        Assert.Contains(fresh.Items(), i => i.Key == "set:" + fresh.Sets.Single().Id);
         Assert.Equal(new ImportResult(0, 0, 0, 0), fresh.Import(json));
         Assert.Equal(new ImportResult(0, 1, 0, 0), fresh.Import(tab));
         Assert.Equal(new ImportResult(0, 0, 0, 0), fresh.Import(tab));

@@ -134,11 +134,12 @@ public partial class FilePanel
         }), ct).ContinueWith(t =>
         {
             // On cancel or failure the in-progress key is cleared, but only if no newer build has
-            // taken it, so a later request can start again.
-            if (t.IsCanceled || t.IsFaulted) { Dispatcher.UIThread.Post(() => { if (_indexing == key) _indexing = ""; }); return; }
+            // taken it (a newer build of the same key cancelled this one's token), so a later
+            // request can start again.
+            if (t.IsCanceled || t.IsFaulted) { Dispatcher.UIThread.Post(() => { if (_indexing == key && !ct.IsCancellationRequested) _indexing = ""; }); return; }
             Dispatcher.UIThread.Post(() =>
             {
-                if (_indexing != key) return; // пока считали, ушли в другой фильтр
+                if (_indexing != key || ct.IsCancellationRequested) return; // пока считали, ушли в другой фильтр или начали заново
                 _indexing = "";
                 _index = t.Result;
                 // The pending selection is consumed once, so it is not reapplied on the next

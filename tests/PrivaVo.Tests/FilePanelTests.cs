@@ -204,7 +204,10 @@ public class FilePanelTests
         panel.ReloadNow();
         Until(() => DirSize(panel, "alpha") == 10);
 
+        // Enough files that the filter's index is still being built when the reload comes.
+        for (int i = 0; i < 30000; i++) dir.File($"alpha/many/{i % 100}/{i}.log", "");
         panel.SetFilter("txt", ["*.txt"]);
+        panel.ReloadNow();                     // the build under way is replaced by one for the same filter
         Until(() => panel.Names.SequenceEqual(["alpha", "readme.txt"]));
         Assert.Equal(6, DirSize(panel, "alpha"));
         window.Close();

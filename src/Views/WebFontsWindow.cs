@@ -56,8 +56,8 @@ public sealed class WebFontsWindow : Window
 
         // The two buttons act as a radio pair: a click on the already-checked one would untoggle
         // it, so both states are set explicitly before the list is rebuilt.
-        _google.Click += delegate { _google.IsChecked = true; _nerd.IsChecked = false; Refill(); };
-        // The Nerd list is fetched lazily on first switch; later switches reuse the cached list.
+        _google.Click += delegate { _google.IsChecked = true; _nerd.IsChecked = false; _ = LoadGoogle(); };
+        // Each list is fetched lazily (Google again after a failed read); later switches reuse the cached list.
         _nerd.Click += delegate { _nerd.IsChecked = true; _google.IsChecked = false; _ = LoadNerd(); };
         _search.TextChanged += delegate { Refill(); };
         _search.KeyDown += delegate(object? _, KeyEventArgs e) { if (e.Key == Key.Down) { _list.Focus(); e.Handled = true; } };
@@ -86,8 +86,9 @@ public sealed class WebFontsWindow : Window
                 new TextBlock { Text = ViewLang.T("Шрифт скачивается в config\\history\\fonts и читается самой программой: в Windows ничего не устанавливается. Лицензии — SIL OFL и подобные, свободные."), Classes = { "note" }, TextWrapping = TextWrapping.Wrap, Width = 460 }
             }
         };
-        // Google is the default source, so its catalogue loads as soon as the window opens.
-        Opened += async delegate { _search.Focus(); await LoadGoogle(); };
+        // Google is the default source, so its catalogue loads as soon as the window opens; a read
+        // cancelled by closing ends in the discarded task, as with the Nerd switch.
+        Opened += delegate { _search.Focus(); _ = LoadGoogle(); };
     }
 
     private async Task LoadGoogle()

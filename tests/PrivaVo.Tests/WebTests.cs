@@ -1,4 +1,9 @@
+using System.Net;
+using System.Net.Sockets;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using PrivaVo.Core;
+using PrivaVo.Views;
 using WebStandIn;
 using Xunit;
 
@@ -64,4 +69,22 @@ public sealed class WebTests
         Assert.Subset(WebFonts.Files().ToHashSet(), google.Concat(nerd).ToHashSet());
         Directory.Delete(WebFonts.Dir, true);
     });
+
+    [AvaloniaFact]
+    public void FontsWindowClosesWhileTheCatalogueLoads()
+    {
+        // A server that takes the request and never answers: the catalogue is still loading at close.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        Settings.WebRoot = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/";
+        try
+        {
+            var window = new WebFontsWindow(null, _ => { });
+            window.Show();
+            Ui.Until(() => silent.Pending());
+            window.Close();
+            for (int i = 0; i < 20; i++) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(25); }
+        }
+        finally { Settings.WebRoot = ""; silent.Stop(); }
+    }
 }

@@ -144,7 +144,8 @@ public sealed partial class DiffView
                         if (!cts.IsCancellationRequested && _comparing)
                             _status.Text = Lang.F("сравниваю… файлов: {0}", seen);
                     })), cts.Token);
-            _comparing = false;
+            // A superseded pass leaves the flag and the status to the pass that replaced it.
+            if (_cts == cts) _comparing = false;
             // A stopped or superseded build leaves the empty grid; its result is dropped.
             if (cts.IsCancellationRequested) return;
             _all = new ObservableCollection<DiffRow>(result.Entries.Select(e => new DiffRow(e)));
@@ -161,6 +162,7 @@ public sealed partial class DiffView
         }
         catch (OperationCanceledException)
         {
+            if (_cts != cts) return;
             _comparing = false;
             _status.Text = Lang.T("сравнение остановлено");
         }

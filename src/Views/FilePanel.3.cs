@@ -392,6 +392,7 @@ public partial class FilePanel : UserControl
         if (Tab.Filter.Count > 0 || Tab.Found != null)
         {
             Tab.Found = null;
+            Tab.Search = false;
             Tab.Filter = [];
             Tab.FilterTitle = "";
             _indexCts?.Cancel();

@@ -31,7 +31,8 @@ public partial class App : Application
     public const double RimKeeps = 0.40;
 
     // Pictures of the menu glyphs, by (glyph, ink, size, variant): rebuilt
-    // only when one of those changes, so reopening the same menu costs nothing.
+    // only when one of those changes or a colour is edited, so reopening the
+    // same menu costs nothing.
     private static readonly System.Collections.Generic.Dictionary<(string Glyph, string Ink, int Size, string Variant), Bitmap> IconPictures = new();
 
     public override void Initialize()
@@ -444,6 +445,8 @@ public partial class App : Application
         if (resource is Color) dict[key] = c2;
         else if (resource is SolidColorBrush brush) brush.Color = c2;
         else dict[key] = new SolidColorBrush(c2, 1);
+        // Menu pictures were drawn in the old colour: they are drawn again when next asked for.
+        IconPictures.Clear();
         // Editing a colour that has a rim twin rebuilds the rims, or they would keep the old
         // colour.
         if (System.Array.IndexOf(Rims, key) >= 0)

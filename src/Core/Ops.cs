@@ -404,7 +404,8 @@ public static class Ops
 		foreach (var r in marked)
 			if (r.IsDir) runs.Add([R(System.IO.Path.Combine(src, r.Name)), R(System.IO.Path.Combine(dst, r.Name)), .. names]);
 		var files = marked.Where(r => !r.IsDir).Select(r => r.Name).ToList();
-		if (files.Count > 0) runs.Add([R(src), R(dst), .. files]);
+		string[] single = [R(src), R(dst), .. files];
+		if (files.Count > 0) runs.Add(single);
 		var count = 0;
 		long bytes = 0;
 		var fileLine = new Regex(@"^\s*[^\s\t][^\t]*\t+\s*(\d+)\t(.*[^\\])$");
@@ -432,7 +433,8 @@ public static class Ops
 				RedirectStandardOutput = true,
 				StandardOutputEncoding = Oem,
 			};
-			foreach (var a in args.Concat(key).Concat(["/L", "/XJ", "/NJH", "/NJS", "/NP", "/NDL", "/BYTES"]))
+			// The marked files are copied without /S or /E, so same names in subfolders are not counted.
+			foreach (var a in args.Concat(run == single ? ["/XO"] : key).Concat(["/L", "/XJ", "/NJH", "/NJS", "/NP", "/NDL", "/BYTES"]))
 				psi.ArgumentList.Add(a);
 			using var p = Process.Start(psi)!;
 			string? line;

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace PrivaVo.Core;
 
-// === Фильтр запроса (17.0): маски, имена, давность и regex ===
+// === Фильтр запроса: маски, имена, давность и regex ===
 public sealed class FileFilter
 {
     private readonly Regex[] _names, _called, _expressions;

@@ -495,12 +495,12 @@ public static class Archiver
         // The list file is written without a BOM, because 7-Zip would read a BOM as part of the
         // first name. -scsUTF-8 below sets the list's charset.
         File.WriteAllLines(list, items.Select(i => OsPath(i.Rel)), new UTF8Encoding(false));
-        var run = new Run { Percent = (Action<double, string>)((pct, f) =>
+        var run = new Run { Percent = (pct, f) =>
         {
             // Lines with a file name report per file; plain percentages report overall.
             if (f.Length > 0) file(pct, Path.GetFileName(f));
             else percent(pct);
-        }) };
+        } };
         // -i@ limits extraction to the listed Rel paths; -y answers every prompt with yes, since
         // stdin is closed anyway.
         int code = Exec(seven, Seven("x", new[]

@@ -242,10 +242,9 @@ public static class Archiver
                 // Prefers a .tar file. If the wrapper held something else, the first file is used.
                 // An empty staging folder makes First() throw, and the catch below then removes
                 // staging.
-                string inner = Directory.EnumerateFiles(staging)
+                source = Directory.EnumerateFiles(staging)
                     .FirstOrDefault(f => f.EndsWith(".tar", StringComparison.OrdinalIgnoreCase))
                     ?? Directory.EnumerateFiles(staging).First();
-                source = inner;
             }
 
             var (entries, skipped) = Entries(seven, source, password, cancel);

@@ -95,8 +95,7 @@ public static class Mask
             {
                 do
                 {
-                    string found = data.Name;
-                    if (found is "." or "..") continue;
+                    if (data.Name is "." or "..") continue;
                     // 0x10 is FILE_ATTRIBUTE_DIRECTORY and 0x400 is FILE_ATTRIBUTE_REPARSE_POINT;
                     // skipping reparse points keeps junctions and links from causing loops.
                     if ((data.Attributes & 0x10) != 0)

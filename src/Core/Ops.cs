@@ -227,7 +227,6 @@ public static class Ops
 		if (SearchTokens.Any(masks) && scoped.Any(i => i.IsDir)) throw new InvalidOperationException(Lang.T("из результатов поиска копируются найденные файлы, не папки"));
 		var filtered = masks.Count > 0;
 		var engineMove = move && !VerifyHash;
-		var moveAsked = move;
 		var jobs = new List<Job>();
 		var title = move ? "ПЕРЕНОС" : "КОПИРОВАНИЕ";
 		var verifying = VerifyHash;
@@ -237,20 +236,19 @@ public static class Ops
 			var dst = Path.Combine(toDir, item.Name);
 			void Core()
 			{
-				var engine = engineMove;
-				var carryArgs = ItemCarry(moveAsked);
-				var metaArgs = ItemMeta(moveAsked);
+				var carryArgs = ItemCarry(move);
+				var metaArgs = ItemMeta(move);
 				if (UseRobocopy)
 				{
 					jobs.Add(item.IsDir
 						? filtered
 							? RoboMasked(title + ": " + item.Name + " · фильтр", src, dst, masks,
-								[.. new[] { "/S" }, .. Mt, .. carryArgs, .. (engine ? new[] { "/MOV" } : [])])
+								[.. new[] { "/S" }, .. Mt, .. carryArgs, .. (engineMove ? new[] { "/MOV" } : [])])
 							: Robo(title + ": " + item.Name,
-								[R(src), R(dst), "/E", .. Mt, .. carryArgs, .. (engine ? new[] { "/MOVE" } : [])])
+								[R(src), R(dst), "/E", .. Mt, .. carryArgs, .. (engineMove ? new[] { "/MOVE" } : [])])
 						: Robo(title + ": " + item.Name,
-							[R(Path.GetDirectoryName(src)!), R(Path.GetDirectoryName(dst)!), Path.GetFileName(src), .. carryArgs, .. (engine ? new[] { "/MOV" } : [])]));
-					if (StampNow && !moveAsked)
+							[R(Path.GetDirectoryName(src)!), R(Path.GetDirectoryName(dst)!), Path.GetFileName(src), .. carryArgs, .. (engineMove ? new[] { "/MOV" } : [])]));
+					if (StampNow && !move)
 					{
 						var copied = new StrongBox<bool>();
 						jobs[^1].OnSuccess = () => copied.Value = true;
@@ -259,7 +257,7 @@ public static class Ops
 				}
 				else
 				{
-					var verb = engine ? "move" : "copy";
+					var verb = engineMove ? "move" : "copy";
 					jobs.Add(item.IsDir
 						? Rc(title + ": " + item.Name, [verb, src, dst, .. metaArgs, .. (filtered ? RcloneMasks(masks) : ["--create-empty-src-dirs"])])
 						: Rc(title + ": " + item.Name, [verb + "to", src, dst, .. metaArgs]));

@@ -95,8 +95,7 @@ public static class SearchRun
                             batch.Add(new Found(Path.GetRelativePath(root, fi.FullName), fi.FullName, fi.Length, fi.LastWriteTime));
                             // The match is already in the batch, so the final report includes the
                             // limit-th file. A limit of 1 or less stops on the first match.
-                            int seen = ++total;
-                            if (seen >= limit)
+                            if (++total >= limit)
                             {
                                 // Report with done set marks the run finished, so the finally
                                 // block does not report a second time.

@@ -406,7 +406,6 @@ public static class Ops
 		if (files.Count > 0) runs.Add(single);
 		var count = 0;
 		long bytes = 0;
-		var fileLine = new Regex(@"^\s*[^\s\t][^\t]*\t+\s*(\d+)\t(.*[^\\])$");
 		foreach (var run in runs) await Task.Run(() =>
 		{
 			var args = run.ToList();
@@ -439,7 +438,7 @@ public static class Ops
 			while ((line = p.StandardOutput.ReadLine()) != null)
 			{
 				if (line.TrimStart().StartsWith('*')) continue;
-				var m = fileLine.Match(line);
+				var m = RoboFileLine.Match(line);
 				if (!m.Success) continue;
 				count++;
 				bytes += long.TryParse(m.Groups[1].Value, out var b) ? b : 0;

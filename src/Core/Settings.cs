@@ -270,8 +270,8 @@ public sealed class Settings
         Colors ??= new();
         // The keys are copied first because assigning through the indexer while enumerating
         // Colors.Keys directly would invalidate the enumerator.
-        foreach (var cdk in new List<string>(Colors.Keys))
-            Colors[cdk] ??= new();
+        foreach (var theme in new List<string>(Colors.Keys))
+            Colors[theme] ??= new();
         Pack ??= new();
         Pack.Formats ??= new();
         Pack.SfxWrappers ??= new();

@@ -337,45 +337,45 @@ public static class Ops
 		var sel = marked.Count > 0 ? $" · отмечено: {marked.Count}" : "";
 		if (!UseRobocopy)
 		{
-			var mode2 = mode == SyncMode.Update ? "copy" : "sync";
+			var command = mode == SyncMode.Update ? "copy" : "sync";
 			var jobs = new List<Job>();
 			if (marked.Count == 0)
 			{
-				jobs.Add(Rc(verb + ": " + label, [mode2, src, dst, .. Tail()]));
+				jobs.Add(Rc(verb + ": " + label, [command, src, dst, .. Tail()]));
 				return jobs;
 			}
 			foreach (var r in marked.Where(r => r.IsDir))
-				jobs.Add(Rc(verb + ": " + r.Name + sel, [mode2, System.IO.Path.Combine(src, r.Name), System.IO.Path.Combine(dst, r.Name), .. Tail()]));
+				jobs.Add(Rc(verb + ": " + r.Name + sel, [command, System.IO.Path.Combine(src, r.Name), System.IO.Path.Combine(dst, r.Name), .. Tail()]));
 			var nameFilter = FileFilter.From(masks);
 			var singles = marked.Where(r => !r.IsDir && (nameFilter is null || nameFilter.PassesName(r.Name))).ToList();
 			if (singles.Count > 0)
 			{
-				var args_ = new List<string> { "copy", src, dst };
+				var args = new List<string> { "copy", src, dst };
 				if (mode == SyncMode.Update)
-					args_.Add("--update");
-				foreach (var r in singles) args_.AddRange(new[] { "--include", "/" + EscapeFilter(r.Name) });
-				args_.Add("--metadata");
-				jobs.Add(Rc(verb + ": файлы" + sel, args_));
+					args.Add("--update");
+				foreach (var r in singles) args.AddRange(new[] { "--include", "/" + EscapeFilter(r.Name) });
+				args.Add("--metadata");
+				jobs.Add(Rc(verb + ": файлы" + sel, args));
 			}
 			return jobs;
 		}
 		var keys = filtered ? (mode == SyncMode.Update ? new[] { "/S", "/XO" } : ["/S"])
 			: (mode == SyncMode.Update ? new[] { "/E", "/XO" } : ["/MIR"]);
 		if (filtered) verb += " · фильтр";
-		var args = new List<Job>();
+		var roboJobs = new List<Job>();
 		if (marked.Count == 0)
-			args.Add(RoboMasked(verb + ": " + label, src, dst, masks, [.. Mt, .. keys, .. RoboCarry]));
+			roboJobs.Add(RoboMasked(verb + ": " + label, src, dst, masks, [.. Mt, .. keys, .. RoboCarry]));
 		else
 		{
 			foreach (var r in marked.Where(r => r.IsDir))
-				args.Add(RoboMasked(verb + ": " + r.Name + sel, Path.Combine(src, r.Name), Path.Combine(dst, r.Name), masks, [.. Mt, .. keys, .. RoboCarry]));
+				roboJobs.Add(RoboMasked(verb + ": " + r.Name + sel, Path.Combine(src, r.Name), Path.Combine(dst, r.Name), masks, [.. Mt, .. keys, .. RoboCarry]));
 			var files = marked.Where(r => !r.IsDir).Select(r => r.Name).ToList();
 			if (files.Count > 0)
 			{
-				args.Add(Robo(verb + ": файлы" + sel, [R(src), R(dst), .. files, .. (mode == SyncMode.Update ? new[] { "/XO" } : []), .. RoboCarry]));
+				roboJobs.Add(Robo(verb + ": файлы" + sel, [R(src), R(dst), .. files, .. (mode == SyncMode.Update ? new[] { "/XO" } : []), .. RoboCarry]));
 			}
 		}
-		return args;
+		return roboJobs;
 
 		List<string> Tail()
 		{

@@ -78,7 +78,7 @@ public static class Mask
             if (trimmed.Length > 0 && trimmed != "*.") win32.Add(FileSystemName.TranslateWin32Expression(trimmed));
         }
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var reds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var win32Only = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var folders = new Stack<string>();
         // The trailing backslash is trimmed so "\\*" and child names can be appended without
         // doubling it.
@@ -103,17 +103,17 @@ public static class Mask
                         if ((data.Attributes & 0x400) == 0) folders.Push(directory + "\\" + data.Name);
                         continue;
                     }
-                    bool split = Matches(data.Name, compiled);
+                    bool byMasks = Matches(data.Name, compiled);
                     // Win32 matching also tries the 8.3 name, so "*.htm" can match a ".html" file
                     // through its short name; that shows up as a Win32-only name.
                     bool win = Windows(data.Name) || Windows(data.ShortName);
-                    if (split && !win) names.Add(data.Name);
-                    else if (!split && win) reds.Add(data.Name);
+                    if (byMasks && !win) names.Add(data.Name);
+                    else if (!byMasks && win) win32Only.Add(data.Name);
                 } while (FindNextFileW(search, out data));
             }
             finally { FindClose(search); }
         }
-        return (new List<string>(names), new List<string>(reds));
+        return (new List<string>(names), new List<string>(win32Only));
     }
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]

@@ -1329,14 +1329,14 @@ public static class Archiver
                 try
                 {
                     string source = archive;
-                    var ext = name.ToLowerInvariant();
-                    if (OuterStreams.Any(ext.EndsWith))
+                    var lower = name.ToLowerInvariant();
+                    if (OuterStreams.Any(lower.EndsWith))
                     {
                         // The staging folder sits next to the output, not in the process temp, and
                         // the finally block removes it.
                         staging = Path.Combine(where, ".briterel-unpack-" + Guid.NewGuid().ToString("N")[..8]);
                         Directory.CreateDirectory(staging);
-                        if (ext.EndsWith(".lz4"))
+                        if (lower.EndsWith(".lz4"))
                         {
                             string tar = Path.Combine(staging, StemOf(name) + ".tar");
                             Must(Exec(Lz4 ?? throw new IOException(DisabledReason("lz4", "none")), new[] { "-d", "-f", archive, tar }, staging, run, cancel), "LZ4", run);

@@ -210,7 +210,7 @@ public static class Listing
     {
         // Both groups are filtered from the same sequence, so a lazy source is enumerated twice.
         var dirs = rows.Where(r => r.IsDir);
-        var fls = rows.Where(r => !r.IsDir);
+        var files = rows.Where(r => !r.IsDir);
         IOrderedEnumerable<FileRow> Order(IEnumerable<FileRow> part) => key switch
         {
             SortKey.Size => desc ? part.OrderByDescending(r => r.Size) : part.OrderBy(r => r.Size),
@@ -228,7 +228,7 @@ public static class Listing
             _ => Order(dirs),
         };
         return byKey
-            .Concat(Order(fls).ThenBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase))
+            .Concat(Order(files).ThenBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase))
             .ToList();
     }
 

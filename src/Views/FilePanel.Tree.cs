@@ -267,7 +267,7 @@ public partial class FilePanel
             Children = { Crumbs, FilterChip, QuickBox }
         };
 
-        // Список файлов: шесть колонок, клетки — из FilePanel.6.axaml.cs
+        // Список файлов: шесть колонок, клетки — из FilePanel.Cells.cs
         DataGridTemplateColumn Column(Func<Control> cell, DataGridLength width, int index) => new()
         {
             Header = Lang.T(ColumnTitles[index]),

@@ -71,12 +71,10 @@ public sealed partial class DiffView
             DiffRow? bound = null;
             // Exactly one diff-* class stays set; clearing the others keeps a recycled cell from
             // showing a previous row's tone.
-            string[] tones = Tones;
-
             void Paint()
             {
                 string tone = (text.DataContext as DiffRow)?.Tone ?? "";
-                foreach (string name in tones)
+                foreach (string name in Tones)
                     text.Classes.Set("diff-" + name, name == tone);
             }
 

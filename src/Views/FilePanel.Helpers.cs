@@ -31,10 +31,9 @@ public partial class FilePanel : UserControl
         b.Classes.Add("crumb");
         // Each crumb's click navigates to its own dir captured here, then returns focus to the
         // list.
-        var cb = b;
-        if (last) cb.Classes.Add("last");
-        cb.Click += (_, _) => { GoArchiveDir(dir, null); FocusList(); };
-        Crumbs.Children.Add(cb);
+        if (last) b.Classes.Add("last");
+        b.Click += (_, _) => { GoArchiveDir(dir, null); FocusList(); };
+        Crumbs.Children.Add(b);
     }
 
     // True when the current listing holds an entry with this name.

@@ -18,8 +18,7 @@ public partial class FilePanel : UserControl
         var copy = new MenuItem { Header = Lang.T("Открыть путь из буфера"), Icon = MenuIcon("folder-input") };
         copy.Click += async (_, _) =>
         {
-            var top = TopLevel.GetTopLevel(this);
-            var clip = top?.Clipboard;
+            var clip = TopLevel.GetTopLevel(this)?.Clipboard;
             if (clip == null) return;
             // A missing clipboard text is passed on as an empty string.
             SetStray(Lang.T("Открыть путь из буфера"), await clip.TryGetTextAsync() ?? "");

@@ -313,9 +313,8 @@ public partial class FilePanel : UserControl
     {
         // A limit of zero or less means captions are shown untrimmed.
         if (TabMaxWidth <= 0) return caption;
-        var label = new TextBlock { Text = caption, MaxWidth = TabMaxWidth,
+        return new TextBlock { Text = caption, MaxWidth = TabMaxWidth,
             TextTrimming = TextTrimming.CharacterEllipsis };
-        return label;
     }
 
     /// <summary>При прокрутке держим активную вкладку на виду.</summary>
@@ -431,9 +430,8 @@ public partial class FilePanel : UserControl
         }
         var go = new Button();
         go.Classes.Add("tool");
-        var plus = new Avalonia.Controls.Shapes.Path { Classes = { "icon" },
+        go.Content = new Avalonia.Controls.Shapes.Path { Classes = { "icon" },
             Data = Geometry.Parse("M 2.083,5 h 5.833 M 5,2.083 v 5.833") };
-        go.Content = plus;
         Tip(go, "Новая вкладка с этой же папкой (Ctrl+T). Закрыть вкладку: Ctrl+W или средней кнопкой мыши.");
         go.Click += (_, _) => { NewTab(); FocusList(); };
         // In scroll mode the add button sits outside the scroller so it stays visible.

@@ -257,10 +257,9 @@ public sealed class SearchWindow : Window
         foreach (var (age, caption) in new[] { (AgeLimit.None, "ЛЮБОЕ"), (AgeLimit.Hour, "ЗА ЧАС"), (AgeLimit.Day, "ЗА СУТКИ"), (AgeLimit.Week, "ЗА НЕДЕЛЮ") })
         {
             var pill = new ToggleButton { Content = Lang.T(caption), Classes = { "switch", "pick" }, IsChecked = q.Age == age };
-            var chosen = age;
             // The tiles act like radio buttons: a click checks only the chosen one, and clicking
             // the checked tile again leaves it checked.
-            pill.Click += (_, _) => { foreach (var (a, b) in _ages) b.IsChecked = a == chosen; };
+            pill.Click += (_, _) => { foreach (var (a, b) in _ages) b.IsChecked = a == age; };
             _ages[age] = pill;
         }
         var agesRow = new WrapPanel { Orientation = Orientation.Horizontal, ItemSpacing = 6, LineSpacing = 6 };

@@ -104,7 +104,7 @@ public partial class FilePanel : UserControl
         List.Sorting += OnSorting;
 
         // ".." column header: a jump to the drive root
-        var allButton = new Button
+        var rootButton = new Button
         {
             Classes = { "rootjump" }, Focusable = false,
             Content = new Avalonia.Controls.Shapes.Path
@@ -112,9 +112,9 @@ public partial class FilePanel : UserControl
                 Classes = { "icon" }, Data = Geometry.Parse("M 2.8,0.8 L 7.2,9.2"),
             },
         };
-        Tip(allButton, "В корень диска.");
-        allButton.Click += (_, _) => { GoRoot(); FocusList(); };
-        List.Columns[0].Header = allButton;
+        Tip(rootButton, "В корень диска.");
+        rootButton.Click += (_, _) => { GoRoot(); FocusList(); };
+        List.Columns[0].Header = rootButton;
         List.CellPointerPressed += (_, e) =>
         {
             if (e.Column != List.Columns[0]) return;

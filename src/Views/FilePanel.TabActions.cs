@@ -15,8 +15,8 @@ public partial class FilePanel : UserControl
     /// <summary>The pane's tab menu: opening a path, pinning, renaming, and the per-tab toggles.</summary>
     void TabMenuAt(Control button, TabState tab)
     {
-        var copy = new MenuItem { Header = Lang.T("Открыть путь из буфера"), Icon = MenuIcon("folder-input") };
-        copy.Click += async (_, _) =>
+        var fromClipboard = new MenuItem { Header = Lang.T("Открыть путь из буфера"), Icon = MenuIcon("folder-input") };
+        fromClipboard.Click += async (_, _) =>
         {
             var clip = TopLevel.GetTopLevel(this)?.Clipboard;
             if (clip == null) return;
@@ -30,7 +30,7 @@ public partial class FilePanel : UserControl
         var rename = new MenuItem { Header = Lang.T("Переименовать…"), Icon = MenuIcon("pencil") };
         rename.Click += (_, _) => RenameTab(button, tab);
 
-        var items = new List<object> { copy, new Separator(), pin, rename };
+        var items = new List<object> { fromClipboard, new Separator(), pin, rename };
 
         if (tab.Title != "")
         {

@@ -29,10 +29,10 @@ public partial class FilePanel : UserControl
     /// <summary>Клетки не рисовались, пока их не перемерять при смене шрифта.</summary>
     public void SetFontStep(int step)
     {
-        const double Sizes = 12;
+        const double StockSize = 12;
         IResourceDictionary? resources = Application.Current?.Resources;
         double size = resources != null && resources.TryGetResource("FontPanel", null, out object? panel)
-            && panel is double fontPanel ? fontPanel : Sizes;
+            && panel is double fontPanel ? fontPanel : StockSize;
         FontFamily family = resources != null && resources.TryGetResource("FontGrid", null, out object? grid)
             && grid is FontFamily fontGrid ? fontGrid : FontFamily.Default;
         var face = new Typeface(family, FontStyle.Normal, FontWeight.Normal, FontStretch.Normal);

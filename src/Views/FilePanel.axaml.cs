@@ -324,12 +324,12 @@ public partial class FilePanel
             .OfType<string>().ToList();
         // Shift held at release means move; the flag goes to FilesDropped handlers, which decide
         // what to do with it.
-        var make = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
+        var move = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
         e.DragEffects = DragDropEffects.Copy;
         e.Handled = true;
         // Paths without a local file path are dropped above, so a drop of only such items reports
         // a status instead of raising the event.
-        if (paths.Count > 0) FilesDropped?.Invoke(this, paths, make);
+        if (paths.Count > 0) FilesDropped?.Invoke(this, paths, move);
         else PlainStatus("перетащены не файлы");
     }
 
@@ -367,9 +367,9 @@ public partial class FilePanel
 
             var inside = i >= lo && i <= hi;
             // Снятие: внутри — без отметки, снаружи — как было; отметка: внутри — отмечено, снаружи — как было
-            var now2 = _lassoUnmarks ? !inside && _lassoBefore.Contains(row.Name) : inside || _lassoBefore.Contains(row.Name);
-            row.Checked = now2;
-            if (now2) Tab.Marked.Add(row.Name);
+            var mark = _lassoUnmarks ? !inside && _lassoBefore.Contains(row.Name) : inside || _lassoBefore.Contains(row.Name);
+            row.Checked = mark;
+            if (mark) Tab.Marked.Add(row.Name);
             else Tab.Marked.Remove(row.Name);
         }
 

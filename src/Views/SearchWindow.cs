@@ -336,7 +336,7 @@ public sealed class SearchWindow : Window
         buttons.HorizontalAlignment = HorizontalAlignment.Right;
 
         var heading = new TextBlock { Text = "Поиск", FontSize = 15, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 0, 0, 10) };
-        var crumbs = new ScrollViewer
+        var formScroller = new ScrollViewer
         {
             Content = new StackPanel { Margin = new Thickness(0, 0, 14, 0), Children = { heading, form } },
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
@@ -344,7 +344,7 @@ public sealed class SearchWindow : Window
 
         _layout = new Grid { Margin = new Thickness(22, 16), RowDefinitions = new RowDefinitions("*,Auto,Auto,Auto") };
         _table.MinHeight = 140;
-        _layout.Children.Add(crumbs);
+        _layout.Children.Add(formScroller);
         Grid.SetRow(statusLine, 1); _layout.Children.Add(statusLine);
         Grid.SetRow(_table, 2); _layout.Children.Add(_table);
         Grid.SetRow(actions, 3); _layout.Children.Add(actions);

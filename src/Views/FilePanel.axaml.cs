@@ -30,7 +30,7 @@ public partial class FilePanel
         if (Tab.Filter.Count == 0 && !Tab.Search) return;
         if (Tab.Search)
         {
-            // Поиск живёт в этой же вкладке (§30) — выйти = вернуться в папку.
+            // Поиск живёт в этой же вкладке — выйти = вернуться в папку.
             Tab.Search = false;
             Tab.Found = null;
             if (Tab.Flat)

@@ -17,7 +17,7 @@ using ViewLang = PrivaVo.Core.Lang;
 
 namespace PrivaVo.Views;
 
-// Загрузка шрифта из сети (18.0). Два источника: Google Fonts и Nerd Fonts.
+// Загрузка шрифта из сети. Два источника: Google Fonts и Nerd Fonts.
 public sealed class WebFontsWindow : Window
 {
     private readonly ToggleButton _google = new() { Content = "GOOGLE FONTS", Classes = { "switch" }, IsChecked = true };

@@ -239,7 +239,7 @@ public partial class MainWindow : Window, IReveal
         _settings.Save();
     }
 
-    private static void Tie(FilePanel target, PanelSnap snap, bool add)
+    private static void LoadInto(FilePanel target, PanelSnap snap, bool add)
     {
         if (add)
             target.AddTabs(snap);

@@ -374,11 +374,11 @@ public partial class MainWindow : Window, IReveal
         // loading that panel into the panel that asked, and the message says so.
         if (both && snap.Right is not null)
         {
-            Tie(LeftPanel, snap.Left, add);
-            Tie(RightPanel, snap.Right, add);
+            LoadInto(LeftPanel, snap.Left, add);
+            LoadInto(RightPanel, snap.Right, add);
         }
         else
-            Tie(panel, both ? snap.Left : MaskLibrary.Merged(snap), add);
+            LoadInto(panel, both ? snap.Left : MaskLibrary.Merged(snap), add);
         Say(Lang.F("импортировано: {0}", snap.Name)
             + (both && snap.Right is null ? Lang.T(" · в файле одна панель — она встала в эту панель") : "")
             + (extra > 1 ? Lang.F(" · записей в файле {0}, взята первая", extra) : ""));

@@ -88,8 +88,8 @@ public partial class App : Application
             // bitmap.
             geometry.Transform = new ScaleTransform(size / 10.0, size / 10.0);
 
-            Visual drawing = new Avalonia.Controls.Shapes.Path { Data = geometry, Stroke = brush, StrokeThickness = size / 12.0, StrokeLineCap = PenLineCap.Round, StrokeJoin = PenLineJoin.Round };
-            Canvas box = new() { Width = size, Height = size, Children = { (Avalonia.Controls.Shapes.Path)drawing } };
+            var drawing = new Avalonia.Controls.Shapes.Path { Data = geometry, Stroke = brush, StrokeThickness = size / 12.0, StrokeLineCap = PenLineCap.Round, StrokeJoin = PenLineJoin.Round };
+            Canvas box = new() { Width = size, Height = size, Children = { drawing } };
             // A control that is never shown still needs measuring and arranging before it renders,
             // or the picture comes out empty.
             box.Measure(new(size, size));

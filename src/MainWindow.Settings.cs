@@ -91,14 +91,12 @@ public partial class MainWindow
 
         // The same "*,40,*" layout as the colour card keeps the two cards' columns lined up.
         var glass = new Grid { ColumnDefinitions = new ColumnDefinitions("*,40,*") };
-        var column = new StackPanel { Spacing = 2 };
-        column.Children.Add(GrainRow());
-        column.Children.Add(BackdropRow());
-        var backdropColumn = column;
-        column = new StackPanel { Spacing = 2 };
-        column.Children.Add(ZebraRow());
-        column.Children.Add(DensityRow());
-        var zebraColumn = column;
+        var backdropColumn = new StackPanel { Spacing = 2 };
+        backdropColumn.Children.Add(GrainRow());
+        backdropColumn.Children.Add(BackdropRow());
+        var zebraColumn = new StackPanel { Spacing = 2 };
+        zebraColumn.Children.Add(ZebraRow());
+        zebraColumn.Children.Add(DensityRow());
         Grid.SetColumn(zebraColumn, 2);
         glass.Children.Add(backdropColumn);
         glass.Children.Add(zebraColumn);

@@ -101,7 +101,7 @@ public partial class MainWindow : Window, IReveal
         // later.
         _palette = started;
         // Until the window opens, panels show only cached lists; StartInSteps lifts this hold.
-        FilePanel.HoldLists = true;                       //до окна – только твердь (#6)
+        FilePanel.HoldLists = true;                       //до окна – только твердь
         LeftPanel.Init(_settings.Left, started, _library);
         RightPanel.Init(_settings.Right, started, _library);
         LeftPanel.DraftMasks = () => MaskText.NormalizeTokens(_settings.MaskText);
@@ -240,7 +240,7 @@ public partial class MainWindow : Window, IReveal
         {
             // Lists are held to their cached state until the window is drawn; only now are they
             // reloaded for real, at background priority so the first frame is not delayed.
-            FilePanel.HoldLists = false;              //второй шаг: теперь – реально, асинхронно   #4
+            FilePanel.HoldLists = false;              //второй шаг: теперь – реально, асинхронно
             LeftPanel.Reload();
             RightPanel.Reload();
             _active.FocusList();

@@ -191,9 +191,9 @@ public partial class MainWindow
         autostart.Click += (_, _) =>
         {
             // Ошибка — только сообщение: кнопка встаёт в подлинное состояние.
-            var ask = Autostart.Set(autostart.IsChecked == true, program, "Software\\Microsoft\\Windows\\CurrentVersion\\Run");
+            var error = Autostart.Set(autostart.IsChecked == true, program, "Software\\Microsoft\\Windows\\CurrentVersion\\Run");
             // Set returns null on success, or an error text that is shown to the user.
-            if (ask is not null) Say(Lang.F("автозагрузка не изменена: {0}", ask));
+            if (error is not null) Say(Lang.F("автозагрузка не изменена: {0}", error));
             // The page is rebuilt even after an error. IsChecked is then read again from the
             // registry, so the button shows the actual entry rather than the clicked state.
             RefillSettings();
